@@ -870,7 +870,7 @@ namespace PelraNix
                 foreach (int id in ids)
                     Installation.setUpdateMessageAsRead(id);
 
-                Thread thrCheckIF = new Thread(this.UpdateFileSystem);
+                Thread thrCheckIF = new Thread(new ParameterizedThreadStart(this.UpdateFileSystem));
                 thrCheckIF.Start(false);
             }
             else

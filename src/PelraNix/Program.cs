@@ -1,0 +1,30 @@
+using System;
+using System.Windows.Forms;
+
+namespace PelraNix
+{
+    static class Program
+    {
+        /// <summary>
+        /// The command line decides what runs: help and version print and end at once (no form),
+        /// every other action runs in the main form. The exit code is Environment.ExitCode.
+        /// </summary>
+        [STAThread]
+        static void Main(string[] args)
+        {
+            frmMain mainWindow = frmMain.GetCLILaunchedForm(args, Application_ApplicationExit);
+            if (mainWindow != null)
+            {
+                Application.Run(mainWindow);
+            }
+        }
+
+        /// <summary>
+        /// Ends the console that a silent run opened.
+        /// </summary>
+        static void Application_ApplicationExit(object sender, EventArgs e)
+        {
+            LansaTia.Windows.ExitConsole();
+        }
+    }
+}
