@@ -18,17 +18,17 @@ namespace LansaTia
             String strLocation = LansaTia.Installation.InstallationPath + @"client\LansaTia Client.exe";
             if (!File.Exists(strLocation))
             {
-                String appFilesDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Noguska\LansaTia\";
+                String appFilesDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Norvofen\LansaTia\";
                 strLocation = appFilesDir + @"client\LansaTia Client.exe";
                 if (!File.Exists(strLocation))
                 {
-                    String programFilesDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\Noguska\LansaTia\";
+                    String programFilesDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\Norvofen\LansaTia\";
                     strLocation = programFilesDir + @"client\LansaTia Client.exe";
                     if (!File.Exists(strLocation))
                     {
                         // Builds the x86 path by appending " (x86)" to the ProgramFiles path, so
                         // it only matches when ProgramFiles returns the 64-bit folder.
-                        String programFilesDir86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @" (x86)\Noguska\LansaTia\";
+                        String programFilesDir86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @" (x86)\Norvofen\LansaTia\";
                         strLocation = programFilesDir86 + @"client\LansaTia Client.exe";
                         if (!File.Exists(strLocation))
                         {

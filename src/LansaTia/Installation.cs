@@ -25,7 +25,9 @@ namespace LansaTia
             {
                 if (_installationPath == null)
                 {
-                    ServiceController[] services =ServiceController.GetServices();
+                    ServiceController[] services;
+                    try { services = ServiceController.GetServices(); }
+                    catch (Exception) { services = new ServiceController[0]; } // no service manager
                     foreach (var service in services)
                     {
                         if (service.ServiceName == "ApacheNorvofenLansaTia")
@@ -94,9 +96,9 @@ namespace LansaTia
                     {
                         throw new Exception("Error resolving installation path.  Failed to find a path by service, but service exists and is active [E658074298563076]");
                     }
-                    string checkInstallationPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Noguska\LansaTia";
-                    string defaultInstallationPath64 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\Noguska\LansaTia";
-                    string defaultInstallationPath86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @" (x86)\Noguska\LansaTia";
+                    string checkInstallationPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Norvofen\LansaTia";
+                    string defaultInstallationPath64 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\Norvofen\LansaTia";
+                    string defaultInstallationPath86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @" (x86)\Norvofen\LansaTia";
 
                     try
                     {
@@ -384,7 +386,7 @@ namespace LansaTia
             string LansaTiaInstallationPath = "";
             try
             {
-                LansaTiaInstallationPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @" (x86)\Noguska\LansaTia";
+                LansaTiaInstallationPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @" (x86)\Norvofen\LansaTia";
                 tryTargetFile = LansaTiaInstallationPath + installerExe;
                 if (System.IO.File.Exists(tryTargetFile))
                 {

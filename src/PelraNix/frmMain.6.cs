@@ -100,7 +100,7 @@ namespace PelraNix
                         ConsoleWriteLine("Checking PHP Environment...");
                         // Installed
                         string path_env_value = Environment.GetEnvironmentVariable("PATH", 
-                            EnvironmentVariableTarget.Machine);
+                            EnvironmentVariableTarget.Machine) ?? "";
                         // A machine PATH that is exactly the PHP directory, or starts with it, has
                         // no leading ';' and so fails this test and gets the directory appended
                         // again.
@@ -119,7 +119,7 @@ namespace PelraNix
                                 // can be dropped without an exception; this second check is the
                                 // only signal of that.
                                 path_env_value = Environment.GetEnvironmentVariable("PATH",
-                                    EnvironmentVariableTarget.Machine);
+                                    EnvironmentVariableTarget.Machine) ?? "";
                                 if (path_env_value == "" || path_env_value.IndexOf($";{php_dir};") == -1 && !path_env_value.EndsWith($";{php_dir}"))
                                 {
                                     // php directory is still not integrated

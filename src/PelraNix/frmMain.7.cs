@@ -130,6 +130,11 @@ namespace PelraNix
                         isSilent = 1;
                     }
                 }
+                else if (ai == "--set-install-mode")
+                {
+                    cli_action = "set_install_mode";
+                    cli_file = nextArg;
+                }
                 else if (ai == "--subinstaller")
                 {
                     if (nextArg == "server")
@@ -368,9 +373,10 @@ namespace PelraNix
                 Console.WriteLine("Mode: " + LansaTia.Installation.getInstallationMode());
                 Console.WriteLine("PHP: " + phprunning);
                 Console.Write("MariaDB: " + LansaTia.MariaDB.getVersion());
-                // If the trivial query does not return "1", the database is reported as inactive.
-                // Otherwise the report depends on whether the LansaTia database exists.
-                Console.WriteLine(LansaTia.MariaDB.mysqlExecSQL("SELECT '1'") != "1" ? " (inactive)" : LansaTia.MariaDB.isNPDataBaseInstalled() ? " (active)" : " (active-pending-install)");
+                // If the trivial query does not return "1" under its column header "1", the database
+                // is reported as inactive. Otherwise the report depends on whether the LansaTia
+                // database exists.
+                Console.WriteLine(LansaTia.MariaDB.mysqlExecSQL("SELECT '1'").Trim() != "1\r\n1" ? " (inactive)" : LansaTia.MariaDB.isNPDataBaseInstalled() ? " (active)" : " (active-pending-install)");
                 Console.Write("Apache: " + LansaTia.Apache.getVersion());
                 Console.WriteLine(LansaTia.Apache.getApacheService() != null ? " (active)" : " (inactive)");
 

@@ -1179,11 +1179,12 @@ namespace PelraNix
 
             // The client is launched after an install only if this process was not itself started
             // by the client, which prevents a launch loop. The "--no-client-update" argument is
-            // passed to the client. Otherwise the system check is shown.
+            // passed to the client, followed by the --start-client-after-install arguments.
+            // Otherwise the system check is shown.
             if (!this.isRunningAsClientAppSubProcess && this.startClientAfterInstall && Client.isInstalled())
             {
                 this.ConsoleWriteLine("Launching LansaTia Client...");
-                Client.Start("--no-client-update");
+                Client.Start(("--no-client-update " + clientStartArguments).Trim());
 
                 setMainWinClose();
             }

@@ -319,7 +319,7 @@ namespace PelraNix
 					newPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles)+" (x86)"+"\\Norvofen\\LansaTia\\";
 				}
 			} else {
-				newPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData)+"\\Norvofen\\LansaTia";
+				newPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData)+"\\Norvofen\\LansaTia\\";
 			}
 
 			// Nothing to move when both modes resolve to the same folder.
