@@ -44,5 +44,12 @@ mcs -nologo -platform:x86 -define:X86 -out:"$P/vc/vc_redist.x86.exe" stubs/progr
 
 if [ "${1:-}" = test ]; then
     dotnet build tests/LansaTia.Tests.csproj -c Release -o "$OUT/tests" -nologo -v q
-    MONO_IOMAP=all mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" "$OUT/tests/LansaTia.Tests.dll" -parallel none -noshadow
+    RUNNER="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+    if [ -z "${DISPLAY:-}" ]; then
+        export DISPLAY=:98
+        [ -e /tmp/.X11-unix/X98 ] || { Xvfb :98 -screen 0 1280x1024x24 > /dev/null 2>&1 & sleep 1; }
+    fi
+    # The tests' own registry writes (Mono keeps the registry under the home folder) go to a
+    # home folder of their own.
+    HOME="$(mktemp -d)" MONO_IOMAP=all mono "$RUNNER" "$OUT/tests/LansaTia.Tests.dll" -parallel none -noshadow
 fi

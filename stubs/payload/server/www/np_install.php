@@ -4,7 +4,7 @@
 //   1  the PHP requirements: {"ready": bool, "extensions": {name: loaded}} (no session needed)
 //   2  the database connection with the default settings
 //   3  writes the posted database settings into includes/my_defines.php
-//   4  installs lansatia.sql into that database
+//   4  installs lansatia.sql into that database; install.php then removes itself
 // Phases 2 to 4 need the session of the installer's login on index.php.
 session_start();
 require __DIR__ . '/includes/database.php';
@@ -66,6 +66,9 @@ switch ($phase) {
         $db->query('CREATE DATABASE IF NOT EXISTS `' . $db->real_escape_string(NP_DB) . '`');
         $db->select_db(NP_DB);
         $error = np_run_sql($db, file_get_contents(__DIR__ . '/lansatia.sql'));
+        if ($error === null && basename(__FILE__) === 'install.php') {
+            unlink(__FILE__);
+        }
         np_answer($error === null, $error === null ? 'Database installed.' : $error);
         break;
     default:
