@@ -1,0 +1,110 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Ionic.Zip;
+using Microsoft.Win32;
+using PelraNix;
+using Xunit;
+
+namespace LansaTia.Tests
+{
+    /// <summary>
+    /// The jobs that only the window offers, through frmMain in this process.
+    /// </summary>
+    [Collection("Installer")]
+    public class FormTests : IDisposable
+    {
+        private readonly TempHome home = new TempHome();
+
+        public FormTests()
+        {
+            home.UseInThisProcess();
+        }
+
+        public void Dispose()
+        {
+            home.Dispose();
+        }
+
+        [Fact]
+        public void Settings_ListTheServersPHPVersions_AndStoreTheChosenChannel()
+        {
+            using (FormHost form = new FormHost())
+            {
+                form.Click("btnSettings");
+                ComboBox php = form.Field<ComboBox>("cbPHPVersion");
+                Assert.True(Wait.Until(() => form.OnUI(() => php.Enabled && php.Items.Count > 1), 30000), "the PHP versions were not loaded");
+                string[] labels = form.OnUI(() => php.Items.Cast<object>().Select(i => i.ToString()).ToArray());
+                Assert.Equal("Default", labels[0]);
+                Assert.Matches(@"^PHP \d+\.\d+\.\d+$", labels[1]);
+
+                form.OnUI(() =>
+                {
+                    form.Field<ComboBox>("cbReleaseChannel").SelectedItem = "Beta";
+                    php.SelectedIndex = 1;
+                });
+                form.Click("btnSaveSettings");
+
+                Assert.Equal("nightly", Installation.getReleasechannel());
+                Assert.Equal(((PHPVersionComboBoxSelectItem)form.OnUI(() => php.Items[1])).phpverion, Installation.getUserSelectedPHPVersion());
+                Assert.True(form.OnUI(() => form.Field<Panel>("panelMain").Visible));
+            }
+        }
+
+        [Fact]
+        public void InstallerUpdateCheck_LinksTheNewerInstallerTheServerReports()
+        {
+            using (FormHost form = new FormHost(f => f.nodepcheck = true))
+            {
+                form.OnUI(() => form.Form.Start());
+
+                Assert.True(Wait.Until(() => form.OnUI(() => form.Field<LinkLabel>("lblUpdateInstallerLink").Visible), 30000), "no installer link");
+                Assert.Equal(Core.SERVER_INSTALLER_URL + "?v=" + frmMain.VersionNumber + "&os=" + Uri.UnescapeDataString(Environment.OSVersion.ToString()), form.Form.UpdateInstallerURL);
+            }
+        }
+
+        [Fact]
+        public void ImportOfAnArchiveWithoutADatabase_ShowsTheErrorDialog()
+        {
+            string archive = Path.Combine(home.Dir, "photos.zip");
+            using (ZipFile zip = new ZipFile())
+            {
+                zip.AddEntry("uploads/photo.txt", "photo");
+                zip.Save(archive);
+            }
+            using (FormHost form = new FormHost())
+            {
+                Thread import = new Thread(() => Private.Call(form.Form, "ImportFromSQL", (object)archive));
+                import.Start();
+
+                Form dialog = null;
+                Assert.True(Wait.Until(() => (dialog = form.OnUI(() => Application.OpenForms.OfType<frmErrorDialog>().FirstOrDefault())) != null, 20000), "no error dialog");
+                string text = form.OnUI(() => string.Join("\n", dialog.Controls.Cast<Control>().Select(c => c.Text)));
+                Assert.Contains("The backup archive does not contain a .sql file.", text);
+                Assert.Contains("Import Error! The backup archive does not contain a .sql file.", form.OnUI(() => form.Field<Label>("lblImport").Text));
+
+                form.OnUI(() => dialog.Close());
+                Assert.True(import.Join(10000));
+            }
+        }
+
+        [Fact]
+        public void PHPComponentsNotReady_RegisterTheInstallerToResumeAfterTheNextSignIn()
+        {
+            using (FormHost form = new FormHost(f => { f.silent = true; f.cliAction = "install"; f.setReleaseChannelOnCreate = "nightly"; }))
+            {
+                Private.Call(form.Form, "PromptRestartToFinishInstall", "mysqli");
+
+                using (RegistryKey runOnce = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\RunOnce"))
+                {
+                    string command = (string)runOnce.GetValue("LansaTiaInstallerResume");
+                    Assert.EndsWith("\" --install --resume --accept-eula --subinstaller=server --release-channel=nightly", command);
+                    runOnce.Close();
+                }
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\RunOnce");
+            }
+        }
+    }
+}

@@ -1,0 +1,124 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Microsoft.Win32;
+using Xunit;
+
+namespace LansaTia.Tests
+{
+    /// <summary>
+    /// The installer's other jobs, each run as a user runs it on a home folder of its own.
+    /// </summary>
+    [Collection("Installer")]
+    public class InstallerJobTests
+    {
+        [Fact]
+        public void UpdateCheck_OnAnEmptyInstallation_FindsAnUpdate()
+        {
+            using (TempHome home = new TempHome())
+            {
+                RunResult run = home.Run("--update-check --accept-eula");
+
+                Assert.Contains("IS_SOFTWARE_UPDATE_AVAILABLE:TRUE", run.Output);
+                Assert.Equal(302 & 0xff, run.ExitCode);
+            }
+        }
+
+        [Fact]
+        public void Uninstall_RemovesTheInstallationAndStopsItsServers()
+        {
+            using (TempHome home = new TempHome())
+            {
+                Assert.Equal(0, home.Run("--install --silent --accept-eula --no-dep-check").ExitCode);
+                Assert.True(Ports.Open(Ports.Apache) && Ports.Open(Ports.MariaDB));
+
+                RunResult run = home.Run("--uninstall --silent --no-dep-check");
+
+                Assert.True(run.ExitCode == 0, run.ToString());
+                Assert.False(Directory.Exists(home.InstallDir), run.Output);
+                Assert.True(Wait.Until(() => !Ports.Open(Ports.Apache) && !Ports.Open(Ports.MariaDB) && !Ports.Open(Ports.ClientService), 10000));
+            }
+        }
+
+        [Fact]
+        public void ClientSubinstaller_InstallsTheClient_AndStartsItWithTheGivenArguments()
+        {
+            using (TempHome home = new TempHome())
+            {
+                RunResult run = home.Run("--subinstaller=client --install --silent --accept-eula --no-dep-check '--start-client-after-install=--open=sales'");
+
+                Assert.True(run.ExitCode == 0, run.ToString());
+                Assert.True(File.Exists(home.InstallFile("client/.installed")));
+                Assert.Contains("Launching LansaTia Client...", run.Output);
+                string log = home.InstallFile("client/client.log");
+                Assert.True(Wait.Until(() => File.Exists(log), 10000));
+                Assert.Equal("--no-client-update --open=sales", File.ReadAllText(log).Trim());
+                Assert.NotEmpty(System.Diagnostics.Process.GetProcessesByName("LansaTia Client"));
+            }
+        }
+
+        [Fact]
+        public void ClientServiceSubinstaller_InstallsAndUninstallsTheService()
+        {
+            using (TempHome home = new TempHome())
+            {
+                RunResult install = home.Run("--subinstaller=clientservice --install --silent --accept-eula --no-dep-check");
+
+                Assert.True(install.ExitCode == 0, install.ToString());
+                Assert.True(ClientService.isNPClientServiceActive(home.InstallFile("clientservice/")));
+                Assert.Contains("LansaTia Client Service", new WebClient().DownloadString(ClientService.CLIENT_SERVICE_HTTP_PREFIX));
+
+                RunResult uninstall = home.Run("--subinstaller=clientservice --uninstall --silent --accept-eula --no-dep-check");
+
+                Assert.True(uninstall.ExitCode == 0, uninstall.ToString());
+                Assert.False(Directory.Exists(home.InstallFile("clientservice")));
+                Assert.True(Wait.Until(() => !Ports.Open(Ports.ClientService), 10000));
+            }
+        }
+
+        [Fact]
+        public void RequirementsCheck_InstallsVisualCpp_AndTheNextRunFindsIt()
+        {
+            using (TempHome home = new TempHome())
+            {
+                string registry = Path.Combine(home.Dir, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall");
+                using (System.Diagnostics.Process window = home.Start(""))
+                {
+                    bool installed = Wait.Until(() => Directory.Exists(registry + "/vcredist.x64") && Directory.Exists(registry + "/vcredist.x86"), 60000);
+                    window.Kill();
+                    Assert.True(installed, "the Visual C++ stand-in was not installed");
+                }
+
+                RunResult run = home.Run("--systemcheck --silent --accept-eula");
+
+                Assert.Contains("Checking Visual C++ Installation\nVisual C++ Verified\n", run.Output);
+            }
+        }
+
+        [Fact]
+        public void InstallerProgressServer_ReportsAnInstallInProgress_AndStopsIt()
+        {
+            using (TempHome home = new TempHome())
+            using (System.Diagnostics.Process install = home.Start("--install --silent --accept-eula --no-dep-check --enable-installer-progress"))
+            {
+                string url = "http://127.0.0.1:" + Ports.InstallerProgress + "/";
+                string progress = null;
+                Assert.True(Wait.Until(() =>
+                {
+                    try { progress = new WebClient().DownloadString(url + "get"); } catch (WebException) { }
+                    return progress != null;
+                }, 30000), "no progress server");
+
+                Assert.Contains("\"success\":\"1\"", progress);
+                Assert.Contains("\"isActive\":\"1\"", progress);
+                Assert.Contains("\"installURL\":\"http://127.0.0.1:50080/\"", progress);
+
+                Assert.Contains("\"success\": 1", new WebClient().DownloadString(url + "stop"));
+                Assert.True(install.WaitForExit(60000), "the installer did not stop");
+                Assert.False(Ports.Open(Ports.InstallerProgress));
+            }
+        }
+    }
+}
