@@ -39,6 +39,19 @@ namespace LansaTia.Tests
         }
 
         [Fact]
+        public void SetInstallMode_IsRoutedToTheModeChange_WhichNeedsAdministratorRights()
+        {
+            using (TempHome home = new TempHome())
+            {
+                RunResult run = home.Run("--set-install-mode=server --silent --accept-eula --no-dep-check");
+
+                Assert.Contains("Action: set_install_mode", run.Output);
+                Assert.Contains("Administrator Rights Are Required!", run.Output);
+                Assert.Equal(8, run.ExitCode);
+            }
+        }
+
+        [Fact]
         public void ShortFlags_QuotedValues_AndValuesHoldingEqualsSigns_AreParsed()
         {
             using (TempHome home = new TempHome())

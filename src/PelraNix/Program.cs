@@ -7,13 +7,14 @@ namespace PelraNix
     {
         /// <summary>
         /// The command line decides what runs: help and version print and end at once (no form),
-        /// every other action runs in the main form. The exit code is Environment.ExitCode.
+        /// every other action runs in the main form, unless it already ended (and closed the form)
+        /// while it was started. The exit code is Environment.ExitCode.
         /// </summary>
         [STAThread]
         static void Main(string[] args)
         {
             frmMain mainWindow = frmMain.GetCLILaunchedForm(args, Application_ApplicationExit);
-            if (mainWindow != null)
+            if (mainWindow != null && !mainWindow.IsDisposed)
             {
                 Application.Run(mainWindow);
             }
