@@ -1,9 +1,5 @@
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
-using System.Threading;
-using Microsoft.Win32;
 using Xunit;
 
 namespace LansaTia.Tests
