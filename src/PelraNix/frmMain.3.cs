@@ -86,7 +86,7 @@ namespace PelraNix
             ConsoleWriteLine("Getting installation path...");
             installProgressStep_Init = 1;
             string selectedInstallationPath = getUserSelectedInstallationPath();
-            bool isNewInstall = !File.Exists(selectedInstallationPath + "\\www\\!\\index.php");
+            bool isNewInstall = !File.Exists(selectedInstallationPath + "\\www\\index.php");
             ConsoleWriteLine((isNewInstall ? "Installing" : "Updating") + " LansaTia " + subinstaller.ToString() + "...");
             installProgressStep_Init = 2;
 
@@ -875,10 +875,10 @@ namespace PelraNix
                     {
                         ConsoleWriteLine("Download clean database...");
                         string requestUrl = LansaTia.Core.NPCLEAN_DOWNLOAD_URL + "&nplic=" + Uri.EscapeUriString(nplic);
-                        url += "&os=" + Uri.EscapeUriString(Environment.OSVersion.Version.ToString());
-                        url += "&caller=windowsinstaller-" + VersionNumber.ToString();
-                        url += "&subinstaller=" + subinstaller.ToString().ToLower();
-                        url += "&isNewInstall=" + (isNewInstall ? "1":"0");
+                        requestUrl += "&os=" + Uri.EscapeUriString(Environment.OSVersion.Version.ToString());
+                        requestUrl += "&caller=windowsinstaller-" + VersionNumber.ToString();
+                        requestUrl += "&subinstaller=" + subinstaller.ToString().ToLower();
+                        requestUrl += "&isNewInstall=" + (isNewInstall ? "1":"0");
                         HttpWebResponse webResponse2;
                         HttpWebRequest req2 = (HttpWebRequest)WebRequest.Create(requestUrl);
                         req2.Method = "GET";
