@@ -23,6 +23,25 @@ namespace LansaTia.Tests
         }
 
         [Fact]
+        public void Update_OnTheNightlyChannel_AppliesItsFilesAndDatabaseUpdate()
+        {
+            using (TempHome home = new TempHome())
+            {
+                Assert.Equal(0, home.Run("--install --silent --accept-eula --no-dep-check").ExitCode);
+
+                RunResult run = home.Run("--update --silent --no-dep-check --release-channel=nightly");
+
+                Assert.True(run.ExitCode == 0, run.ToString());
+                Assert.Contains("Updating LansaTia Server...", run.Output);
+                Assert.Contains("Updating Database...", run.Output);
+                Assert.Contains("'Nightly'", File.ReadAllText(home.InstallFile("www/includes/version.php")));
+                Assert.Equal("101", TempHome.Sql("SELECT definevalue FROM lansatia.serversetup WHERE definename = 'np_build'"));
+                Assert.False(File.Exists(home.InstallFile("www/dbupdate.sql")), "dbupdate.php removes the applied update");
+                Assert.False(File.Exists(home.InstallFile("www/install.php")), "an update does not bring back the web installer");
+            }
+        }
+
+        [Fact]
         public void Uninstall_RemovesTheInstallationAndStopsItsServers()
         {
             using (TempHome home = new TempHome())
