@@ -1,12 +1,14 @@
 #!/usr/bin/env bash
 # Starts the installer with the given arguments, the way a user runs it here: under Mono with
 # MONO_IOMAP=all (the code's backslash paths), pointed at the update server stand-in through
-# LANSATIA_SERVER_URL (started here when it is not running yet), and under Xvfb when there is no
-# display. Run ./build.sh first.
+# LANSATIA_SERVER_URL (started here when it is not running yet), with the machine's registry in
+# out/registry, and under Xvfb when there is no display. Run ./build.sh first.
 set -euo pipefail
 OUT="$(cd "$(dirname "$0")" && pwd)/out"
 PORT="${LANSATIA_SERVER_PORT:-18480}"
 export MONO_IOMAP=all
+# Mono's registry of this machine (HKEY_LOCAL_MACHINE), which the Visual C++ stand-in writes to.
+export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$OUT/registry}"
 export LANSATIA_SERVER_URL="http://127.0.0.1:$PORT/"
 
 if ! (exec 3<>"/dev/tcp/127.0.0.1/$PORT") 2>/dev/null; then

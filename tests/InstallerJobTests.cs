@@ -98,7 +98,7 @@ namespace LansaTia.Tests
         {
             using (TempHome home = new TempHome())
             {
-                string registry = Path.Combine(home.Dir, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall");
+                string registry = Path.Combine(home.Dir, "machine-registry/LocalMachine/software/microsoft/windows/currentversion/uninstall");
                 using (System.Diagnostics.Process window = home.Start(""))
                 {
                     bool installed = Wait.Until(() => Directory.Exists(registry + "/vcredist.x64") && Directory.Exists(registry + "/vcredist.x86"), 60000);

@@ -114,8 +114,9 @@ namespace LansaTia.Tests
     }
 
     /// <summary>
-    /// An empty home folder to run the installer in, as a user would (README's start command).
-    /// Whatever the installer started from its installation folder there is stopped at the end.
+    /// An empty home folder, with a machine registry of its own, to run the installer in as a user
+    /// would (README's start command). Whatever the installer started from its installation folder
+    /// there is stopped at the end.
     /// </summary>
     public sealed class TempHome : IDisposable
     {
@@ -162,6 +163,7 @@ namespace LansaTia.Tests
             start.WorkingDirectory = Dir;
             start.EnvironmentVariables["HOME"] = Dir;
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = ConfigDir;
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Dir, "machine-registry");
             if (environment != null)
             {
                 foreach (KeyValuePair<string, string> variable in environment) start.EnvironmentVariables[variable.Key] = variable.Value;

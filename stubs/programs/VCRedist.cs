@@ -1,8 +1,8 @@
 // Stand-in for the Microsoft Visual C++ Redistributable installers that the installer downloads
 // from Core.VC32_DOWNLOAD_URL and VC64_DOWNLOAD_URL and runs with "/install /quiet /norestart".
 // Built once for x86 (-define:X86) and once for x64; installing registers the Uninstall entry whose
-// DisplayName Windows.IsVCInstalled matches, in the current user's registry (Mono keeps it under
-// the home folder).
+// DisplayName Windows.IsVCInstalled matches, machine-wide as the real one does (Mono keeps the
+// machine's registry in MONO_REGISTRY_PATH).
 using System;
 using System.Diagnostics;
 using System.Linq;
@@ -27,7 +27,7 @@ static class VCRedist
             return 1;
         }
         string version = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).FileVersion;
-        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\VCRedist." + Arch))
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\VCRedist." + Arch))
         {
             key.SetValue("DisplayName", "Microsoft Visual C++ 2015-2022 Redistributable (" + Arch + ") - " + version.Substring(0, version.LastIndexOf('.')));
             key.SetValue("DisplayVersion", version);
