@@ -201,6 +201,17 @@ namespace LansaTia.Tests
             Installation.ResetInstallationPath();
         }
 
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern long readlink(string path, byte[] buffer, ulong size);
+
+        /// <summary>The target of a symbolic link, or null.</summary>
+        private static string ReadLink(string path)
+        {
+            byte[] buffer = new byte[4096];
+            long length = readlink(path, buffer, (ulong)buffer.Length);
+            return length > 0 ? Encoding.UTF8.GetString(buffer, 0, (int)length) : null;
+        }
+
         public void Dispose()
         {
             string prefix = Dir + "/";
@@ -210,7 +221,7 @@ namespace LansaTia.Tests
                 if (!int.TryParse(Path.GetFileName(proc), out pid)) continue;
                 try
                 {
-                    string exe = new UnixFileInfoLink(proc + "/exe").Target;
+                    string exe = ReadLink(proc + "/exe");
                     if (exe != null && exe.StartsWith(prefix)) Process.GetProcessById(pid).Kill();
                 }
                 catch (Exception) { }
@@ -218,22 +229,6 @@ namespace LansaTia.Tests
             // The servers' own children end with them; their ports are free once they have.
             Wait.Until(() => !Ports.Open(Ports.Apache) && !Ports.Open(Ports.MariaDB) && !Ports.Open(Ports.ClientService), 20000);
             try { Directory.Delete(Dir, true); } catch (Exception) { }
-        }
-    }
-
-    /// <summary>The target of a symbolic link, through the C library.</summary>
-    internal class UnixFileInfoLink
-    {
-        [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
-        private static extern long readlink(string path, byte[] buffer, ulong size);
-
-        public readonly string Target;
-
-        public UnixFileInfoLink(string path)
-        {
-            byte[] buffer = new byte[4096];
-            long length = readlink(path, buffer, (ulong)buffer.Length);
-            Target = length > 0 ? Encoding.UTF8.GetString(buffer, 0, (int)length) : null;
         }
     }
 
