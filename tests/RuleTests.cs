@@ -204,7 +204,7 @@ namespace LansaTia.Tests
 
             Assert.Equal("SELECT 3;", File.ReadAllText(sql));
             Assert.Equal("a", File.ReadAllText(home.InstallFile("www/uploads/docs/a.txt")));
-            Assert.False(File.Exists(home.InstallFile("escaped.txt")));
+            Assert.Empty(Directory.GetFiles(home.Dir, "escaped.txt", SearchOption.AllDirectories));
             File.Delete(sql);
         }
     }
