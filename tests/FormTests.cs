@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Ionic.Zip;
-using Microsoft.Win32;
 using PelraNix;
 using Xunit;
 
@@ -87,23 +86,6 @@ namespace LansaTia.Tests
 
                 form.OnUI(() => dialog.Close());
                 Assert.True(import.Join(10000));
-            }
-        }
-
-        [Fact]
-        public void PHPComponentsNotReady_RegisterTheInstallerToResumeAfterTheNextSignIn()
-        {
-            using (FormHost form = new FormHost(f => { f.silent = true; f.cliAction = "install"; f.setReleaseChannelOnCreate = "nightly"; }))
-            {
-                Private.Call(form.Form, "PromptRestartToFinishInstall", "mysqli");
-
-                using (RegistryKey runOnce = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\RunOnce"))
-                {
-                    string command = (string)runOnce.GetValue("LansaTiaInstallerResume");
-                    Assert.EndsWith("\" --install --resume --accept-eula --subinstaller=server --release-channel=nightly", command);
-                    runOnce.Close();
-                }
-                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\RunOnce");
             }
         }
     }

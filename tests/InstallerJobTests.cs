@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Text;
 using Xunit;
 
 namespace LansaTia.Tests
@@ -109,6 +111,49 @@ namespace LansaTia.Tests
                 RunResult run = home.Run("--systemcheck --silent --accept-eula");
 
                 Assert.Contains("Checking Visual C++ Installation\nVisual C++ Verified\n", run.Output);
+            }
+        }
+
+        [Fact]
+        public void PHPComponentsNotReady_RegisterTheInstallerToResumeAfterTheNextSignIn()
+        {
+            using (TempHome home = new TempHome())
+            {
+                string first = InstallUntilPHPIsFoundNotReady(home, "--install --silent --accept-eula --no-dep-check");
+
+                Assert.Contains("PHP components not ready (mysqli). Requesting a restart.", first);
+                string runOnce = File.ReadAllText(Path.Combine(home.Dir, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/runonce/values.xml"));
+                Assert.Contains("name=\"LansaTiaInstallerResume\"", runOnce);
+                string resumeArguments = "--install --resume --accept-eula --subinstaller=server --release-channel=Stable";
+                Assert.Contains(" " + resumeArguments + "<", runOnce);
+
+                // The resumed run (which gets a file again, so that it reaches the web installer)
+                // gives up instead of asking for another restart.
+                File.Delete(home.InstallFile("www/np_install.php"));
+                string resumed = InstallUntilPHPIsFoundNotReady(home, resumeArguments + " --silent --no-dep-check");
+
+                Assert.Contains("PHP components still not ready after resume (mysqli). Stopping.", resumed);
+                Assert.Contains("Exit code 28", resumed);
+            }
+        }
+
+        /// <summary>
+        /// Runs the installer with a PHP that loads no mysqli (no configuration folder), so the web
+        /// installer's phase 1 answers "not ready", and ends the two-minute wait for it through the
+        /// installer progress server's stop. The output, and the exit code as its last line.
+        /// </summary>
+        private static string InstallUntilPHPIsFoundNotReady(TempHome home, string arguments)
+        {
+            StringBuilder output = new StringBuilder();
+            using (System.Diagnostics.Process install = home.Start(arguments + " --enable-installer-progress", new Dictionary<string, string> { { "PHP_INI_SCAN_DIR", "" } }))
+            {
+                install.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                install.BeginOutputReadLine();
+                Assert.True(Wait.Until(() => { lock (output) return output.ToString().Contains("Waiting for PHP components to load (mysqli)..."); }, 60000), output.ToString());
+                new WebClient().DownloadString("http://127.0.0.1:" + Ports.InstallerProgress + "/stop");
+                Assert.True(install.WaitForExit(60000), output.ToString());
+                install.WaitForExit();
+                lock (output) return output + "Exit code " + install.ExitCode;
             }
         }
 
