@@ -229,6 +229,9 @@ namespace LansaTia.Tests
             // The servers' own children end with them; their ports are free once they have.
             Wait.Until(() => !Ports.Open(Ports.Apache) && !Ports.Open(Ports.MariaDB) && !Ports.Open(Ports.ClientService), 20000);
             try { Directory.Delete(Dir, true); } catch (Exception) { }
+            // Mono has no Startup folder, so the client service's autostart shortcut lands in "/".
+            string autostart = "/LansaTia Client Service.lnk";
+            try { if (File.ReadAllText(autostart).Contains(Dir)) File.Delete(autostart); } catch (Exception) { }
         }
     }
 
