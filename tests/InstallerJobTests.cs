@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Windows.Forms;
 using Xunit;
 
 namespace LansaTia.Tests
@@ -86,6 +87,19 @@ namespace LansaTia.Tests
                 Assert.True(install.ExitCode == 0, install.ToString());
                 Assert.True(ClientService.isNPClientServiceActive(home.InstallFile("clientservice/")));
                 Assert.Contains("LansaTia Client Service", new WebClient().DownloadString(ClientService.CLIENT_SERVICE_HTTP_PREFIX));
+
+                // With its process stopped, the installed service is started again before its
+                // panel asks about it, so the panel offers Update.
+                home.UseInThisProcess();
+                ClientService.stopNPClientService();
+                Assert.True(Wait.Until(() => !Ports.Open(Ports.ClientService), 10000));
+                using (FormHost form = new FormHost(f => { f.nodepcheck = true; f.subinstaller = PelraNix.frmMain.SubInstallerMode.ClientService; }))
+                {
+                    form.OnUI(() => form.Form.Start());
+                    Assert.True(Wait.Until(() => form.OnUI(() => form.Field<Panel>("panelMainClientService").Visible), 30000), "no client service panel");
+                    Assert.Equal("   Update Client Service", form.OnUI(() => form.Field<Button>("btnNPClientServiceUpdate").Text));
+                    Assert.True(form.OnUI(() => form.Field<Button>("btnNPClientServiceUninstall").Enabled));
+                }
 
                 RunResult uninstall = home.Run("--subinstaller=clientservice --uninstall --silent --accept-eula --no-dep-check");
 

@@ -104,6 +104,8 @@ namespace LansaTia
 						throw;
 					}
 					Windows.UndoImpersonatePowerUser();
+					for (int i = 0; i < 30 && !isNPClientServiceActive(Path.GetDirectoryName(filename) + @"\"); i++)
+						Thread.Sleep(100);
 				}
             }
             catch (Exception) { } //ignore
