@@ -74,6 +74,20 @@ namespace LansaTia.Tests
                 Assert.True(Wait.Until(() => File.Exists(log), 10000));
                 Assert.Equal("--no-client-update --open=sales", File.ReadAllText(log).Trim());
                 Assert.NotEmpty(System.Diagnostics.Process.GetProcessesByName("LansaTia Client"));
+
+                // A client that closes when asked is stopped without an error, as an update stops it.
+                // (This process sees the exit of the helper it started itself.)
+                home.UseInThisProcess();
+                Client.Stop();
+                using (System.Diagnostics.Process client = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(home.InstallFile("client/LansaTia Client")) { UseShellExecute = false }))
+                {
+                    Assert.True(Wait.Until(() => System.Diagnostics.Process.GetProcessesByName("LansaTia Client").Length > 0, 10000));
+                    Client.Stop();
+                }
+
+                // An installation under the old executable name counts as installed.
+                File.Move(home.InstallFile("client/LansaTia Client.exe"), home.InstallFile("client/client.exe"));
+                Assert.True(Client.isInstalled());
             }
         }
 

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.Serialization;
 using System.IO.Compression;
+using System.Threading;
 using LansaTia.JSON;
 using PelraNix;
 using Xunit;
@@ -61,6 +63,19 @@ namespace LansaTia.Tests
 
             Assert.Equal("{\"text\":\"line 1\\r\\n\\\"quoted\\\"\\t\\\\path\",\"list\":[1,true,\"x\"],\"map\":{\"id\":7}}", json);
             Assert.Equal("line 1\r\n\"quoted\"\t\\path", ((JsonObject)JSON.JSON.Parse(json))["text"]);
+
+            // Under a culture with a decimal comma, numbers are still written and read with a point.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("[1.5,-2.25]", JSON.JSON.Stringify(new object[] { 1.5, -2.25m }));
+                Assert.Equal(-2.5m, ((JsonArray)JSON.JSON.Parse("[-2.5]"))[0]);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

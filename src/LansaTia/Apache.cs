@@ -113,6 +113,7 @@ namespace LansaTia
                     {
                         //Status is either Stopped or Paused
                         service.Start();
+                        service.Refresh();
                     }
                     catch (Exception) { }
                 }
@@ -184,6 +185,7 @@ namespace LansaTia
                     try
                     {
                         service.Stop();
+                        service.Refresh();
                     }
                     catch (Exception) { }
                 }

@@ -101,10 +101,9 @@ namespace LansaTia
             String exe_filename = FindExeFilename();
             if ((exe_filename == null) || (exe_filename.Length == 0)) return false;
 
-            // Strips the length of "LansaTia Client.exe" from the end of the found path. That gives
-            // the right folder only for the new name; an old "client.exe" path loses part of its
-            // folder name.
-            exe_filename = exe_filename.Substring(0, exe_filename.Length-@"LansaTia Client.exe".Length);
+            // Keeps the found path's folder, up to its last backslash, for the new and the old
+            // "client.exe" name alike.
+            exe_filename = exe_filename.Substring(0, exe_filename.LastIndexOf('\\') + 1);
             exe_filename += ".installed";
 
             return System.IO.File.Exists(exe_filename);
@@ -138,14 +137,17 @@ namespace LansaTia
                 try
                 {
                     proc.CloseMainWindow();
-                    // Kill runs even when the window closed in time; on a process that has already
-                    // exited, it throws, and that exception is saved as a failure.
-                    proc.WaitForExit(500);
-                    proc.Kill();
+                    // Kill runs only when the process has not exited within 500 ms.
+                    if (!proc.WaitForExit(500))
+                        proc.Kill();
                 }
                 catch (Exception ex)
                 {
                     savedException = ex;
+                }
+                finally
+                {
+                    proc.Dispose();
                 }
             }
 

@@ -478,23 +478,23 @@ namespace LansaTia.JSON
                 return;
             }
 
-            // Numbers use ToString() with the current culture, so a culture with a comma decimal
-            // separator writes 1,5 instead of 1.5.
+            // Numbers are written with the invariant culture, so the decimal separator is always
+            // a point.
             if(obj is Decimal)
             {
-                sb.Append(((Decimal)obj).ToString());
+                sb.Append(((Decimal)obj).ToString(System.Globalization.CultureInfo.InvariantCulture));
                 return;
             }
 
             if(obj is Single)
             {
-                sb.Append(((Single)obj).ToString());
+                sb.Append(((Single)obj).ToString(System.Globalization.CultureInfo.InvariantCulture));
                 return;
             }
 
             if(obj is Double)
             {
-                sb.Append(((Double)obj).ToString());
+                sb.Append(((Double)obj).ToString(System.Globalization.CultureInfo.InvariantCulture));
                 return;
             }
 
@@ -742,9 +742,8 @@ namespace LansaTia.JSON
             }
 
             decimal number;
-            // decimal.TryParse uses the current culture, so the '.' decimal point may not parse
-            // under some cultures.
-            if (!decimal.TryParse(return_string, out number)) throw new JsonParseException("Error parsing decimal '" + return_string + "'");
+            // Parsed with the invariant culture, whose decimal point is the '.' that JSON uses.
+            if (!decimal.TryParse(return_string, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out number)) throw new JsonParseException("Error parsing decimal '" + return_string + "'");
             return number;
         }
 

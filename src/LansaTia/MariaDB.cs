@@ -75,16 +75,21 @@ namespace LansaTia
                             LansaTia.Installation.mysqlUserProcess.StartInfo.UseShellExecute = false;
                             LansaTia.Installation.mysqlUserProcess.StartInfo.CreateNoWindow = true;
                             LansaTia.Installation.mysqlUserProcess.Start();
-                            // Waits at most 3 seconds; if initialization takes longer, mysqld is
-                            // started while it may still be running.
-                            LansaTia.Installation.mysqlUserProcess.WaitForExit(3000);
+                            // Waits until initialization has ended, reading its output so that
+                            // it cannot fill the pipes and block.
+                            LansaTia.Installation.mysqlUserProcess.BeginOutputReadLine();
+                            LansaTia.Installation.mysqlUserProcess.BeginErrorReadLine();
+                            LansaTia.Installation.mysqlUserProcess.WaitForExit();
                             // if we are running as an administrator, reset the file ownership back to the administrator user only
                             if (LansaTia.Windows.IsAdministrator) LansaTia.Windows.ResetFilePermissions(System.Security.Principal.WindowsIdentity.GetCurrent(), new DirectoryInfo(ipath + @"mariadb-10.4.12-win32"));
                         }
-                        // The InnoDB redo logs are deleted before every start, so a log size that
-                        // does not match my.ini cannot stop the server from starting.
-                        if (File.Exists(ipath + @"mariadb-10.4.12-win32\data\ib_logfile0")) File.Delete(ipath + @"mariadb-10.4.12-win32\data\ib_logfile0");
-                        if (File.Exists(ipath + @"mariadb-10.4.12-win32\data\ib_logfile1")) File.Delete(ipath + @"mariadb-10.4.12-win32\data\ib_logfile1");
+                        // The InnoDB redo logs are deleted before a start, so a log size that does
+                        // not match my.ini cannot stop the server from starting; but only after a
+                        // clean shutdown: a server that crashed or was killed leaves its pid file
+                        // in the data folder, and its redo logs are needed for the crash recovery.
+                        bool cleanShutdown = Directory.GetFiles(ipath + @"mariadb-10.4.12-win32\data", "*.pid").Length == 0;
+                        if (cleanShutdown && File.Exists(ipath + @"mariadb-10.4.12-win32\data\ib_logfile0")) File.Delete(ipath + @"mariadb-10.4.12-win32\data\ib_logfile0");
+                        if (cleanShutdown && File.Exists(ipath + @"mariadb-10.4.12-win32\data\ib_logfile1")) File.Delete(ipath + @"mariadb-10.4.12-win32\data\ib_logfile1");
 
                         LansaTia.Installation.mysqlUserProcess = new Process();
                         LansaTia.Installation.mysqlUserProcess.StartInfo.FileName = ipath + @"mariadb-10.4.12-win32\bin\mysqld.exe";
@@ -132,6 +137,7 @@ namespace LansaTia
                     {
                         //Status is either Stopped or Paused
                         service.Start();
+                        service.Refresh();
                     }
                     catch (Exception) { }
                 }
@@ -188,7 +194,8 @@ namespace LansaTia
                                             for (int i = 0; i < 100; i++) { Thread.Sleep(150); if (process.HasExited) break; }
                                             // Waits up to 100 × 150 ms, about 15 seconds. The
                                             // exception raised here is swallowed by the outer
-                                            // catch, so the PID file is still deleted.
+                                            // catch, which keeps the PID file of the server that
+                                            // still runs.
                                             if (!process.HasExited)
                                                 throw new Exception("The system was unable to stop the MySQL process! A system restart my be required.");
 
@@ -198,7 +205,7 @@ namespace LansaTia
                                     catch (InvalidOperationException) { } // no associated process found (a principle decendant of Exception)
                                     catch (System.ComponentModel.Win32Exception ex) { if (ex.NativeErrorCode == 5) LansaTia.Windows.ProcessAccessDenied = true; } // access denied // this is here only for completeness - we don't have any processes that aren't ours
                                 }
-                                catch (Exception) { }
+                                catch (Exception) { continue; }
                             }
                             File.Delete(PIDfile);
                         }
@@ -219,6 +226,7 @@ namespace LansaTia
                     try
                     {
                         service.Stop();
+                        service.Refresh();
                     }
                     catch (Exception) { }
                 }
@@ -396,6 +404,7 @@ namespace LansaTia
             // run all the input.
             string res = p.StandardOutput.ReadToEnd(); // results of the mysql 
             p.WaitForExit(1); // should come quickly ...
+            p.Close();
 
             return res;
         }

@@ -68,7 +68,7 @@ namespace LansaTia
                         }
                     }
                     byte[] responseBytes = client.UploadValues(url, values);
-                    string responseString = Encoding.Default.GetString(responseBytes);
+                    string responseString = Encoding.UTF8.GetString(responseBytes);
                     if (ignoreSSLErrors)
                     {
                         ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Remove(ServicePointManager.ServerCertificateValidationCallback, sslcallback);

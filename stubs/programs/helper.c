@@ -312,7 +312,8 @@ int main(int argc, char **argv)
         int lock = open(path_join(self_dir, "mysql_install_db.lock"), O_RDONLY | O_CREAT, 0644);
         if (lock >= 0) { flock(lock, LOCK_SH); close(lock); }
         /* The redo log lives in a folder of its own: the installer deletes data\ib_logfile0 and
-           ib_logfile1 before every start, which this MariaDB, unlike 10.4, does not survive. */
+           ib_logfile1 before a start after a clean shutdown, which this MariaDB, unlike 10.4, does
+           not survive. */
         char *extra[] = { format("--datadir=%s", data), format("--socket=%s/mysqld.sock", data),
             format("--log-error=%s/mysqld.err", data), format("--pid-file=%s/mariadbd.pidfile", data),
             format("--innodb-log-group-home-dir=%s/innodb_redo", data), (char *)user, NULL };
