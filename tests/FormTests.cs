@@ -65,6 +65,27 @@ namespace LansaTia.Tests
         }
 
         [Fact]
+        public void Eula_FromAServerThatCannotBeReached_ShowsTheError()
+        {
+            string url = Core.INSTALLER_EULA_URL;
+            Core.INSTALLER_EULA_URL = "http://127.0.0.1:1/";
+            try
+            {
+                using (FormHost form = new FormHost())
+                {
+                    form.OnUI(() => Private.Call(form.Form, "ShowEULA"));
+
+                    Assert.True(Wait.Until(() => form.OnUI(() => form.Field<TextBox>("txbxELUA").Text) == "ERROR: Check internet connection!", 30000));
+                    Assert.False(form.OnUI(() => form.Field<Button>("btnAcceptEULA").Enabled));
+                }
+            }
+            finally
+            {
+                Core.INSTALLER_EULA_URL = url;
+            }
+        }
+
+        [Fact]
         public void ImportOfAnArchiveWithoutADatabase_ShowsTheErrorDialog()
         {
             string archive = Path.Combine(home.Dir, "photos.zip");

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Ionic.Zip;
 using Xunit;
@@ -94,6 +95,27 @@ namespace LansaTia.Tests
                 Assert.Contains("CREATE TABLE `" + table + "`", dump);
             }
             Assert.Contains("'np_build','100'", dump);
+
+            // mysqldump's error output, here one line for each of many broken views, is read
+            // while the dump runs: the export ends and shows the errors.
+            home.UseInThisProcess();
+            string views = string.Concat(Enumerable.Range(0, 500).Select(i => " lansatia.zzzbroken" + i + ","));
+            TempHome.Sql("CREATE TABLE lansatia.zzzgone (id int);" + string.Concat(Enumerable.Range(0, 500).Select(i => "CREATE VIEW lansatia.zzzbroken" + i + " AS SELECT id FROM lansatia.zzzgone;")) + "DROP TABLE lansatia.zzzgone;");
+            try
+            {
+                using (FormHost form = new FormHost())
+                {
+                    new Thread(() => Private.Call(form.Form, "SaveExport", (object)file)).Start();
+                    Form dialog = null;
+                    Assert.True(Wait.Until(() => (dialog = form.OnUI(() => Application.OpenForms.OfType<PelraNix.frmErrorDialog>().FirstOrDefault())) != null, 60000), "the export did not end");
+                    Assert.Contains("zzzbroken499", form.OnUI(() => string.Join("\n", dialog.Controls.Cast<Control>().Select(c => c.Text))));
+                    form.OnUI(() => dialog.Close());
+                }
+            }
+            finally
+            {
+                TempHome.Sql("DROP VIEW" + views.TrimEnd(',') + ";");
+            }
         }
 
         [Fact]
@@ -137,8 +159,8 @@ namespace LansaTia.Tests
             string file = Path.Combine(home.Dir, "foreign.sql");
             File.WriteAllText(file,
                 "CREATE DATABASE IF NOT EXISTS `shop_live`;\nUSE `shop_live`;\n" +
-                "DROP TABLE IF EXISTS `orders`;\nCREATE TABLE `orders` (`id` int NOT NULL);\n" +
-                "INSERT INTO `shop_live`.`orders` VALUES (7);\n" +
+                "DROP TABLE IF EXISTS `orders`;\nCREATE TABLE `orders` (`id` int NOT NULL, `name` varchar(20));\n" +
+                "INSERT INTO `shop_live`.`orders` VALUES (7, 'Müller');\n" +
                 "/*!50001 CREATE ALGORITHM=UNDEFINED */\n/*!50013 DEFINER=`shopadmin`@`%` SQL SECURITY DEFINER */\n" +
                 "/*!50001 VIEW `order_ids` AS select `shop_live`.`orders`.`id` AS `id` from `shop_live`.`orders` */;\n");
 
@@ -146,7 +168,7 @@ namespace LansaTia.Tests
 
             Assert.True(run.ExitCode == 0, run.ToString());
             Assert.Contains("Rewriting source DB name(s) to `lansatia`: shop_live", run.Output);
-            Assert.Equal("7", TempHome.Sql("SELECT id FROM lansatia.orders"));
+            Assert.Equal("7\tMüller", TempHome.Sql("SELECT id, name FROM lansatia.orders"));
             Assert.Equal("lansatia@127.0.0.1\tselect `lansatia`.`orders`.`id` AS `id` from `lansatia`.`orders`",
                 TempHome.Sql("SELECT DEFINER, VIEW_DEFINITION FROM information_schema.VIEWS WHERE TABLE_NAME = 'order_ids'"));
             Assert.Equal("", TempHome.Sql("SHOW DATABASES LIKE 'shop_live'"));

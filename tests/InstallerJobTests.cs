@@ -140,6 +140,16 @@ namespace LansaTia.Tests
 
                 Assert.Contains("Checking Visual C++ Installation\nVisual C++ Verified\n", run.Output);
             }
+
+            // A silent installation installs it beside the server's installation, which goes on to its end.
+            using (TempHome home = new TempHome())
+            {
+                RunResult install = home.Run("--install --silent --accept-eula");
+
+                Assert.True(install.ExitCode == 0, install.ToString());
+                Assert.Contains("Installing VC++...", install.Output);
+                Assert.EndsWith("System Checks Passed", install.Output.Trim());
+            }
         }
 
         [Fact]

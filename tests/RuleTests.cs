@@ -119,6 +119,27 @@ namespace LansaTia.Tests
             // Another time: the file is read again.
             File.SetLastWriteTime(file, written.AddMinutes(1));
             Assert.NotEqual(first, new FileChecksum(file, home.InstallDir + "/").checksum);
+
+            // A file that cannot be read gives zeros, which are not cached: once it can be read, it is.
+            string zeros = "0, 0, 0, 0, 0, 0, 0, 0";
+            File.WriteAllText(file, "CCCCCCCC");
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.Equal(zeros, new FileChecksum(file, home.InstallDir + "/").checksum_debug_string);
+            }
+            Assert.Equal("67, 67, 67, 67, 67, 67, 67, 67", new FileChecksum(file, home.InstallDir + "/").checksum_debug_string);
+
+            // A cached file that is gone is read again, and gives zeros.
+            File.Delete(file);
+            Assert.Equal(zeros, new FileChecksum(file, home.InstallDir + "/").checksum_debug_string);
+
+            // A cache file cut short is discarded.
+            FileChecksum.WriteCacheFile();
+            string cacheFile = home.InstallFile("filechecksumcache.bin");
+            byte[] cache = File.ReadAllBytes(cacheFile);
+            Array.Resize(ref cache, cache.Length - 3);
+            File.WriteAllBytes(cacheFile, cache);
+            FileChecksum.ReadCacheFile();
         }
 
         [Fact]

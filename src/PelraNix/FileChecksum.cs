@@ -52,9 +52,9 @@ namespace PelraNix
             if(Cache.ContainsKey(this.filename)){
                 CachedDataObj cacheItem = Cache[this.filename];
                 FileInfo info = new FileInfo(realfilename);
-                // A cache hit needs both the exact length and the exact last write time; any
-                // mismatch drops the entry and recomputes.
-                if (info.Length == cacheItem.filesize && info.LastWriteTime == cacheItem.mtime)
+                // A cache hit needs an existing file with both the exact length and the exact last
+                // write time; any mismatch drops the entry and recomputes.
+                if (info.Exists && info.Length == cacheItem.filesize && info.LastWriteTime == cacheItem.mtime)
                 {
                     checksum = cacheItem.checksum;
                     doStandardChecksum = false;
@@ -69,6 +69,7 @@ namespace PelraNix
             if (doStandardChecksum)
             {
                 MemoryStream dataStream;
+                bool unreadable = false;
                 // Text config files under httpd\conf, php.ini and php\extras (except the listed
                 // binary and certificate types), plus any php.ini or .htaccess, are checksummed
                 // after the remote rewrite, so path-specific edits don't show as changes.
@@ -113,12 +114,14 @@ namespace PelraNix
                     try
                     {
                         // The raw branch reads the given filename, not realfilename. An unreadable
-                        // file gives an empty byte array and so the all-zero checksum.
+                        // file gives an empty byte array and so the all-zero checksum, which is not
+                        // cached.
                         bytes = File.ReadAllBytes(filename);
                     }
                     catch (Exception ex)
                     {
                         bytes = new byte[] { };
+                        unreadable = true;
                     }
                     dataStream = new MemoryStream(bytes);
                 }
@@ -140,7 +143,7 @@ namespace PelraNix
 
                 dataStream.Close();
                 checksum = checksumStringBuilder.ToString();
-                SetCache(this);
+                if (!unreadable) SetCache(this);
             }
         }
 
@@ -252,25 +255,33 @@ namespace PelraNix
             }
 
             BinaryReader reader = new BinaryReader(fileStream);
-            // A header mismatch discards the whole file, which forces every checksum to be
-            // recomputed.
-            if (reader.ReadString() != FileChecksum.fileheader)
+            try
             {
-                reader.Close();
-                fileStream.Close();
-                return;
+                // A header mismatch discards the whole file, which forces every checksum to be
+                // recomputed.
+                if (reader.ReadString() != FileChecksum.fileheader)
+                {
+                    reader.Close();
+                    fileStream.Close();
+                    return;
+                }
+                int entries = reader.ReadInt32();
+                for (int i = 0; i < entries; i++)
+                {
+                    CachedDataObj cacheItem;
+                    cacheItem.filename = reader.ReadString();
+                    cacheItem.realfilename = reader.ReadString();
+                    cacheItem.checksum = reader.ReadString();
+                    cacheItem.mtime = new DateTime(reader.ReadInt64());
+                    cacheItem.filesize = reader.ReadInt64();
+                    // Duplicate keys keep the first entry.
+                    if(!Cache.ContainsKey(cacheItem.filename)) Cache.Add(cacheItem.filename, cacheItem);
+                }
             }
-            int entries = reader.ReadInt32();
-            for (int i = 0; i < entries; i++)
+            catch (Exception)
             {
-                CachedDataObj cacheItem;
-                cacheItem.filename = reader.ReadString();
-                cacheItem.realfilename = reader.ReadString();
-                cacheItem.checksum = reader.ReadString();
-                cacheItem.mtime = new DateTime(reader.ReadInt64());
-                cacheItem.filesize = reader.ReadInt64();
-                // Duplicate keys keep the first entry.
-                if(!Cache.ContainsKey(cacheItem.filename)) Cache.Add(cacheItem.filename, cacheItem);
+                // A truncated or corrupt file is discarded as a whole, as a header mismatch is.
+                Cache = new Dictionary<string, CachedDataObj>();
             }
             reader.Close();
             fileStream.Close();

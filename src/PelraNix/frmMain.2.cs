@@ -370,6 +370,9 @@ namespace PelraNix
 
             MariaDB.removeUpdateTables();
             Process mysql = MariaDB.startMySQLDump();
+            // Its error output is read alongside, so that many warnings cannot fill that pipe and
+            // block the dump.
+            System.Threading.Tasks.Task<string> errors = mysql.StandardError.ReadToEndAsync();
 
             string str_buffer = "";
             this.setPBExportingValue(0);
@@ -395,8 +398,10 @@ namespace PelraNix
                 fs.Write(buffer, 0, r);
 
                 string passthru = System.Text.Encoding.ASCII.GetString(buffer);
-                string combined = passthru + str_buffer;
-                str_buffer = passthru;
+                // The previous chunk's last 21 characters (too few to hold a whole marker) come
+                // first, so a marker cut in two is found and an old one is not found again.
+                string combined = str_buffer + passthru;
+                str_buffer = passthru.Substring(passthru.Length - 21);
 
                 int pos = combined.IndexOf("DROP TABLE IF EXISTS `");
                 if (pos != -1)
@@ -430,7 +435,7 @@ namespace PelraNix
 
             this.setPBExportingValue(1000);
             this.setLblExporting("Export Complete!");
-            string err = mysql.StandardError.ReadToEnd();
+            string err = errors.Result;
 
             string 
                 errstr = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('ccf'@'localhost') does not exist\" when using LOCK TABLES\r\nmysqldump.exe: Got error: 1449: \"The user specified as a definer ('ccf'@'localhost') does not exist\" when using LOCK TABLES\r\n";
@@ -553,6 +558,10 @@ namespace PelraNix
                     this.ConsoleWriteLine(" " + fs.Length.ToString() + " bytes");
                     Thread.Sleep(500);
                     string str_buffer = "";
+                    // Latin-1 maps each byte to one character and back, so UTF-8 text passes
+                    // through unchanged.
+                    System.Text.Encoding latin1 = System.Text.Encoding.GetEncoding(28591);
+                    string carry = "";
                     this.setPBImportValue(0);
                     this.setPBImportMax(1000);
                     // MariaDB 10.x writes "/*!50013 DEFINER=`user`@`host` SQL SECURITY..."
@@ -581,7 +590,12 @@ namespace PelraNix
                             if (wroteFirstRecord) this.ConsoleWrite("Reading Import File... ");
                             int len = fs.Read(buffer, 0, buffer.Length);
                             if (len == 0) break;
-                            string readstr = System.Text.Encoding.ASCII.GetString(buffer, 0, len);
+                            string readstr = carry + latin1.GetString(buffer, 0, len);
+                            // An unfinished last line waits for the next chunk, so that no definer
+                            // clause or qualified name is cut in two.
+                            int lineEnd = fs.Position < fs.Length ? readstr.LastIndexOf('\n') + 1 : readstr.Length;
+                            carry = readstr.Substring(lineEnd);
+                            readstr = readstr.Substring(0, lineEnd);
 
                             // Detect source-DB names referenced by this chunk and
                             // rewrite them to `lansatia` so that references to the
@@ -605,7 +619,7 @@ namespace PelraNix
                             readstr = readstr.Replace(sandboxModeRemovedRecord, "");
                             if (sourceDbPrefixRegex != null)
                                 readstr = sourceDbPrefixRegex.Replace(readstr, "");
-                            byte[] writebuffer = System.Text.Encoding.ASCII.GetBytes(readstr);
+                            byte[] writebuffer = latin1.GetBytes(readstr);
 
 
                             if (wroteFirstRecord) this.ConsoleWriteLine("Passthru to write stream... ");
@@ -624,8 +638,8 @@ namespace PelraNix
                             }
 
                             string passthru = System.Text.Encoding.ASCII.GetString(buffer);
-                            string combined = passthru + str_buffer;
-                            str_buffer = passthru;
+                            string combined = str_buffer + passthru;
+                            str_buffer = passthru.Substring(passthru.Length - 21);
 
                             int pos = combined.IndexOf("DROP TABLE IF EXISTS `");
                             if (pos != -1)

@@ -69,6 +69,8 @@ namespace PelraNix
                     setVCPBTopValue(old);
 
                     string tmpFile = Path.GetTempFileName() + ".exe";
+                    // Only the .exe is used; the empty file GetTempFileName made is removed.
+                    File.Delete(tmpFile.Substring(0, tmpFile.Length - ".exe".Length));
 
                     if (!File.Exists(tmpFile))
                     {
@@ -86,6 +88,9 @@ namespace PelraNix
                     {
                         if (killVCInstallThread)
                         {
+                            tmpFs.Close();
+                            resp.Close();
+                            File.Delete(tmpFile);
                             ShowMainView();
                             return;
                         }
@@ -102,7 +107,7 @@ namespace PelraNix
                         TimeSpan timePassed = currTime.Subtract(lastTime);
                         double speed = (double)initialpos / timePassed.TotalSeconds / 1024;
 
-                        string totalsize = (resp.ContentLength / 1024 / 1024).ToString("#0.00");
+                        string totalsize = (resp.ContentLength / 1024.0 / 1024).ToString("#0.00");
 
 
                         if (timePassed.TotalSeconds >= 0.2)
@@ -110,7 +115,7 @@ namespace PelraNix
                             lastTime = currTime;
                             initialpos = 0;
                             
-                            setVCLblUpdateTop(kvp.Key + " " + (tmpFs.Position / 1024 / 1024).ToString("#0.00") + "/" + totalsize + "MB" + "  @ " + speed.ToString("#0.00") + " KB/s (" + ((double)tmpFs.Position / (double)resp.ContentLength * 100).ToString("#0.00") + "%)");
+                            setVCLblUpdateTop(kvp.Key + " " + (tmpFs.Position / 1024.0 / 1024).ToString("#0.00") + "/" + totalsize + "MB" + "  @ " + speed.ToString("#0.00") + " KB/s (" + ((double)tmpFs.Position / (double)resp.ContentLength * 100).ToString("#0.00") + "%)");
                             setVCPBTopValue((int)tmpFs.Position + old);
                         }
 
@@ -176,7 +181,8 @@ namespace PelraNix
             setVCLblUpdateBottom("Visual C++ Installed");
 
             Thread.Sleep(2000);
-            ShowMainView();
+            // A silent run's routed action goes on beside this install and ends the run itself.
+            if (!silent) ShowMainView();
             this.Invoke(new Action(() =>
             {
                 this.btnSystemCheck.Enabled = true;
@@ -220,7 +226,15 @@ namespace PelraNix
                 }
                 else
                 {
-                    throw;
+                    // A timeout or an unreachable server fails the download as an error status
+                    // does.
+                    ConsoleWriteLine("Failed to download EULA!");
+                    isLoadEULARunning = false;
+                    if (onLoadEULAFailed != null)
+                    {
+                        onLoadEULAFailed(null, null);
+                    }
+                    return;
                 }
             }
 
@@ -229,6 +243,7 @@ namespace PelraNix
             if(stat != HttpStatusCode.OK)
             {
                 ConsoleWriteLine("Failed to download EULA!");
+                resp.Close();
                 isLoadEULARunning = false;
                 if (onLoadEULAFailed != null)
                 {
@@ -290,6 +305,9 @@ namespace PelraNix
             LansaTia.MariaDB.removeUpdateTables();
 
             Process proc = LansaTia.MariaDB.startMySQLDump();
+            // Its error output is read alongside, so that many warnings cannot fill that pipe and
+            // block the dump.
+            System.Threading.Tasks.Task<string> errors = proc.StandardError.ReadToEndAsync();
 
 
             string lastInputStream_prev = "";
@@ -319,8 +337,10 @@ namespace PelraNix
                 fs.Write(b, 0, size);
 
                 string inputStream_curr = Encoding.ASCII.GetString(b);
-                string inputStream = inputStream_curr + lastInputStream_prev;
-                lastInputStream_prev = inputStream_curr;
+                // The previous chunk's last 21 characters (too few to hold a whole marker) come
+                // first, so a marker cut in two is found and an old one is not found again.
+                string inputStream = lastInputStream_prev + inputStream_curr;
+                lastInputStream_prev = inputStream_curr.Substring(inputStream_curr.Length - 21);
 
                 int idx = inputStream.IndexOf("DROP TABLE IF EXISTS `");
                 
@@ -355,7 +375,7 @@ namespace PelraNix
             setLblMigrateExport("Export Complete!");
             fs.Close();
 
-            string err = proc.StandardError.ReadToEnd();
+            string err = errors.Result;
 
             const string controlledOutput = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('ccf'@'localhost') does not exist\" when using LOCK TABLES\r\n" + 
                                             "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('ccf'@'localhost') does not exist\" when using LOCK TABLES\r\n";
@@ -403,6 +423,7 @@ namespace PelraNix
             {
                 throw new Exception("Failed to start mysql input [E3709366279356]");
             }
+            errors = proc.StandardError.ReadToEndAsync();
 
             proc.StandardInput.Write("CREATE DATABASE IF NOT EXISTS `lansatia`;\r\n");
             proc.StandardInput.Write("USE `lansatia`;\r\n");
@@ -426,8 +447,8 @@ namespace PelraNix
 
 
                 string inputStream_curr = Encoding.ASCII.GetString(b);
-                string inputStream = inputStream_curr + lastInputStream_prev;
-                lastInputStream_prev = inputStream_curr;
+                string inputStream = lastInputStream_prev + inputStream_curr;
+                lastInputStream_prev = inputStream_curr.Substring(inputStream_curr.Length - 21);
 
 
 
@@ -470,7 +491,7 @@ namespace PelraNix
             setPBMigrateImportValue(1000);
             setLblMigrateImport("Import Complete!");
 
-            err = proc.StandardError.ReadToEnd();
+            err = errors.Result;
             Regex reg = new Regex(@" at line \d+:");
 
             err = reg.Replace(err, "");
