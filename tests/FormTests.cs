@@ -50,6 +50,22 @@ namespace LansaTia.Tests
                 Assert.Equal(((PHPVersionComboBoxSelectItem)form.OnUI(() => php.Items[1])).phpverion, Installation.getUserSelectedPHPVersion());
                 Assert.True(form.OnUI(() => form.Field<Panel>("panelMain").Visible));
             }
+
+            // Offline, the settings still end their loading state.
+            string api = Core.API_URL;
+            Core.API_URL = "http://127.0.0.1:1/api.php";
+            try
+            {
+                using (FormHost form = new FormHost())
+                {
+                    form.Click("btnSettings");
+                    Assert.True(Wait.Until(() => form.OnUI(() => form.Field<ComboBox>("cbPHPVersion").Enabled && form.Field<Button>("btnSaveSettings").Enabled), 30000), "still loading");
+                }
+            }
+            finally
+            {
+                Core.API_URL = api;
+            }
         }
 
         [Fact]
@@ -60,7 +76,7 @@ namespace LansaTia.Tests
                 form.OnUI(() => form.Form.Start());
 
                 Assert.True(Wait.Until(() => form.OnUI(() => form.Field<LinkLabel>("lblUpdateInstallerLink").Visible), 30000), "no installer link");
-                Assert.Equal(Core.SERVER_INSTALLER_URL + "?v=" + frmMain.VersionNumber + "&os=" + Uri.UnescapeDataString(Environment.OSVersion.ToString()), form.Form.UpdateInstallerURL);
+                Assert.Equal(Core.SERVER_INSTALLER_URL + "?v=" + frmMain.VersionNumber + "&os=" + Uri.EscapeDataString(Environment.OSVersion.ToString()), form.Form.UpdateInstallerURL);
             }
         }
 

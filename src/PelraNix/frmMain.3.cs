@@ -389,26 +389,29 @@ namespace PelraNix
                     }
                     else
                     {
+                        // ReadBytes reads until it has the count or the stream ends, since a
+                        // network stream may hand a frame over in parts.
+                        BinaryReader frameReader = new BinaryReader(streamResponse);
                         while (true)
                         {
                             if (killUpdateThread) { installProgressStep_DownloadUpdateRequestResponse = 4; setUpdateViewAsDone(); if (enableInstallerProgress) { StopInstallerProgressListener(); } isInstallUpdateMethodActive = false; return; }
                             byte[] buf = new byte[1];
-                            if (streamResponse.Read(buf, 0, 1) != 1) { throw new Exception("Unexpected End Of Download! [E26344062754]"); }
+                            if ((buf = frameReader.ReadBytes(1)).Length != 1) { throw new Exception("Unexpected End Of Download! [E26344062754]"); }
                             int streamByte = buf[0];
                             if (streamByte == 0)
                             {
                                 buf = new byte[8];
-                                if (streamResponse.Read(buf, 0, 8) != 8) { throw new Exception("Unexpected End Of Download! [E43604824549]"); }
+                                if ((buf = frameReader.ReadBytes(8)).Length != 8) { throw new Exception("Unexpected End Of Download! [E43604824549]"); }
                                 responseSize = BitConverter.ToInt64(buf, 0);
                                 if (responseSize > 0)
                                 {
                                     setPBUpdateTopMax((int)responseSize);
                                 }
                                 buf = new byte[4];
-                                if (streamResponse.Read(buf, 0, 4) != 4) { throw new Exception("Unexpected End Of Download! [E23462180573]"); }
+                                if ((buf = frameReader.ReadBytes(4)).Length != 4) { throw new Exception("Unexpected End Of Download! [E23462180573]"); }
                                 respCode = BitConverter.ToInt32(buf, 0);
                                 buf = new byte[4];
-                                if (streamResponse.Read(buf, 0, 4) != 4) { throw new Exception("Unexpected End Of Download! [E34760843566]"); }
+                                if ((buf = frameReader.ReadBytes(4)).Length != 4) { throw new Exception("Unexpected End Of Download! [E34760843566]"); }
                                 respMasterID = BitConverter.ToInt32(buf, 0);
                                 if (respCode == 304 && respMasterID == 2) // Use cached file! :)
                                 {
@@ -433,7 +436,7 @@ namespace PelraNix
                             else
                             {
                                 buf = new byte[streamByte];
-                                int numBytesRead = streamResponse.Read(buf, 0, streamByte);
+                                int numBytesRead = (buf = frameReader.ReadBytes(streamByte)).Length;
                                 string status_str = Encoding.ASCII.GetString(buf);
                                 if (numBytesRead != streamByte) { throw new Exception("Unexpected End Of Download! [E4632063586]"); }
                                 status_str = status_str.Trim();
@@ -480,7 +483,7 @@ namespace PelraNix
                         }
                         while (true)
                         {
-                            if (killUpdateThread) { installProgressStep_DownloadUpdateRequestResponse = 4; setUpdateViewAsDone(); if (enableInstallerProgress) { StopInstallerProgressListener(); } isInstallUpdateMethodActive = false; return; }
+                            if (killUpdateThread) { f.Close(); streamResponse.Close(); installProgressStep_DownloadUpdateRequestResponse = 4; setUpdateViewAsDone(); if (enableInstallerProgress) { StopInstallerProgressListener(); } isInstallUpdateMethodActive = false; return; }
                             byte[] buf = new byte[10240];
                             int bytesRead = streamResponse.Read(buf, 0, 10240);
                             if (bytesRead == 0)
@@ -898,6 +901,7 @@ namespace PelraNix
                         }
                         if (webResponse2.StatusCode != HttpStatusCode.OK)
                         {
+                            webResponse2.Close();
                             ConsoleWriteLine("Download clean database failed!");
                         }
                         else
@@ -1314,7 +1318,7 @@ namespace PelraNix
                     link.SetPath(selectedInstallationPath + @"client/LansaTia Client.exe");
                     System.Runtime.InteropServices.ComTypes.IPersistFile file = (System.Runtime.InteropServices.ComTypes.IPersistFile)link;
                     string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                    if (!File.Exists(desktopPath))
+                    if (!File.Exists(Path.Combine(desktopPath, "LansaTia.lnk")))
                     {
                         file.Save(Path.Combine(desktopPath, "LansaTia.lnk"), false);
                     }

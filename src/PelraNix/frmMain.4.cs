@@ -189,6 +189,7 @@ namespace PelraNix
                     }
                 }
             }
+            webResponse.Close();
             return false;
         }
 
@@ -288,6 +289,7 @@ namespace PelraNix
             }
             if (webResponse.StatusCode != HttpStatusCode.OK)
             {
+                webResponse.Close();
                 return;
             }
             string text = "";
@@ -600,9 +602,19 @@ namespace PelraNix
             {
                 return;
             }
-            while (!isClosed && installerProgressListenener != null && installerProgressListenener.IsListening)
+            // The listener is read once a pass, since a stop request sets the field to null, and a
+            // new request is awaited only once the previous one has come in.
+            IAsyncResult pending = null;
+            HttpListener listener;
+            while (!isClosed && (listener = installerProgressListenener) != null && listener.IsListening)
             {
-                installerProgressListenener.BeginGetContext(ListenForInstallProgressRequestCallback, installerProgressListenener).AsyncWaitHandle.WaitOne(100);
+                try
+                {
+                    if (pending == null || pending.IsCompleted)
+                        pending = listener.BeginGetContext(ListenForInstallProgressRequestCallback, listener);
+                }
+                catch (ObjectDisposedException) { return; } // closed by a stop request meanwhile
+                pending.AsyncWaitHandle.WaitOne(100);
             }
         }
 
@@ -692,7 +704,7 @@ namespace PelraNix
 
                 Dictionary<string, string> rtnSessionSettings = new Dictionary<string, string>();
                 string queuedOutput;
-                lock (installerProgressMessageQueue)
+                lock (installerProgressMessageQueueLock)
                 {
                     queuedOutput = installerProgressMessageQueue;
                     installerProgressMessageQueue = "";
@@ -799,6 +811,15 @@ namespace PelraNix
                 context.Response.OutputStream.Close();
                 context.Response.Close();
                 return;
+            }
+            catch (HttpListenerException)
+            {
+                // The client went away while the answer was written: there is no one to answer.
+                context.Response.Abort();
+            }
+            catch (IOException)
+            {
+                context.Response.Abort();
             }
         }
 

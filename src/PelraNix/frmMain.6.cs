@@ -17,6 +17,7 @@ namespace PelraNix
     {
         #region Members...
             private String installerProgressMessageQueue = "";
+            private readonly object installerProgressMessageQueueLock = new object();
             public string appendUpdateRequestURL = "";
 
             public event EventHandler onSystemCheckFailed;
@@ -282,7 +283,8 @@ namespace PelraNix
                     setPicHTTPActive(1);
                     ConsoleWriteLine("Confirming Apache is running...");
                     // There are three passes with a 500 ms wait each outside launcher mode, so a
-                    // service gets about 1.5 s to show up as Running.
+                    // service gets about 1.5 s to show up as Running, and httpd to write its pid
+                    // file.
                     for (int i = 0; i < apache_retries; ++i)
                     {
                         // Give apache some time to start before we check
@@ -368,7 +370,9 @@ namespace PelraNix
                                 setPicHTTPActive(2);
                                 break;
                             }
-                            else
+                            // httpd may write its pid file a moment after the start, so only the
+                            // last pass records the failure.
+                            else if (apache_retries == (i + 1))
                             {
                                 ConsoleWriteLine("Apache (non-server mode) process was not found!");
                                 if (silent)

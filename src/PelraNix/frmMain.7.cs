@@ -1197,60 +1197,71 @@ namespace PelraNix
                 isRemoteSettingsLoaded = true;
                 Thread thrLoadSettings = new Thread(new ThreadStart(() =>
                 {
-                    string strUrl = Core.API_URL + "?cmd=GetPHPVersionOptions&nplic=" + Uri.EscapeUriString(getNPLic());
-                    strUrl += "&os=" + Uri.EscapeUriString(Environment.OSVersion.Version.ToString());
-                    strUrl += "&npbuild=" + Uri.EscapeUriString(LansaTia.Installation.getNPBuild());
-                    strUrl += "&channel=" + Uri.EscapeUriString(LansaTia.Installation.getReleasechannel());
-                    string selectedPHPVersion = LansaTia.Installation.getUserSelectedPHPVersion();
-                    if (selectedPHPVersion != "")
+                    try
                     {
-                        strUrl += "&phpversion=" + Uri.EscapeUriString(selectedPHPVersion);
-                    }
-                    else
-                    {
-                        strUrl += "&phpversion=" + Uri.EscapeUriString(LansaTia.Installation.getPHPVersion());
-                    }
-                    strUrl += "&caller=windowsinstaller-" + VersionNumber.ToString();
-                    strUrl += "&subinstaller=" + subinstaller.ToString().ToLower();
+                        string strUrl = Core.API_URL + "?cmd=GetPHPVersionOptions&nplic=" + Uri.EscapeUriString(getNPLic());
+                        strUrl += "&os=" + Uri.EscapeUriString(Environment.OSVersion.Version.ToString());
+                        strUrl += "&npbuild=" + Uri.EscapeUriString(LansaTia.Installation.getNPBuild());
+                        strUrl += "&channel=" + Uri.EscapeUriString(LansaTia.Installation.getReleasechannel());
+                        string selectedPHPVersion = LansaTia.Installation.getUserSelectedPHPVersion();
+                        if (selectedPHPVersion != "")
+                        {
+                            strUrl += "&phpversion=" + Uri.EscapeUriString(selectedPHPVersion);
+                        }
+                        else
+                        {
+                            strUrl += "&phpversion=" + Uri.EscapeUriString(LansaTia.Installation.getPHPVersion());
+                        }
+                        strUrl += "&caller=windowsinstaller-" + VersionNumber.ToString();
+                        strUrl += "&subinstaller=" + subinstaller.ToString().ToLower();
 
-                    if (appendUpdateRequestURL != null && appendUpdateRequestURL != "")
-                    {
-                        // A leading "&" or "?" is dropped so the extra query string joins cleanly.
-                        // For example, "?a=1" and "&a=1" both add "&a=1".
-                        strUrl += "&" + (appendUpdateRequestURL.Substring(0,1) == "&" || appendUpdateRequestURL.Substring(0, 1) == "?" ? appendUpdateRequestURL.Substring(1) : appendUpdateRequestURL);
-                    }
+                        if (appendUpdateRequestURL != null && appendUpdateRequestURL != "")
+                        {
+                            // A leading "&" or "?" is dropped so the extra query string joins cleanly.
+                            // For example, "?a=1" and "&a=1" both add "&a=1".
+                            strUrl += "&" + (appendUpdateRequestURL.Substring(0,1) == "&" || appendUpdateRequestURL.Substring(0, 1) == "?" ? appendUpdateRequestURL.Substring(1) : appendUpdateRequestURL);
+                        }
 
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strUrl);
-                    // 2 × 1000 × 60 × 4 = 480000 ms.
-                    request.Timeout = (int)(2 * 1000 * 60) * 4; // 8 minutes
-                    HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strUrl);
+                        // 2 × 1000 × 60 × 4 = 480000 ms.
+                        request.Timeout = (int)(2 * 1000 * 60) * 4; // 8 minutes
+                        HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
-                    // When the status is not OK, the loading state is cleared and the saved PHP
-                    // version is selected from whatever entries are already in the list.
-                    if (response.StatusCode != HttpStatusCode.OK)
-                    {
+                        // When the status is not OK, the loading state is cleared and the saved PHP
+                        // version is selected from whatever entries are already in the list.
+                        if (response.StatusCode != HttpStatusCode.OK)
+                        {
+                            response.Close();
+                            setRemoteSettingsLoadingState(false);
+                            Invoke(afterRemoteSettingsLoaded);
+                            return;
+                        }
+
+                        string strResult = "";
+                        using (var streamReader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                        {
+                            strResult = streamReader.ReadToEnd();
+                        }
+
+                        JsonObject jsonResult = (JsonObject)JSON.Parse(strResult);
+                        List<PHPVersionComboBoxSelectItem> result = new List<PHPVersionComboBoxSelectItem>();
+                        // Each key of the JSON object becomes one PHP version entry, with the key's
+                        // string value passed in alongside it. A value that is not a string makes the
+                        // cast throw.
+                        foreach (string key in jsonResult.Keys) {
+                            result.Add(new PHPVersionComboBoxSelectItem(key, (string)jsonResult[key]));
+                        }
+                        setRemoteSettingsOptions(result);
                         setRemoteSettingsLoadingState(false);
-                        afterRemoteSettingsLoaded();
-                        return;
+                        Invoke(afterRemoteSettingsLoaded);
                     }
-
-                    string strResult = "";
-                    using (var streamReader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                    catch (Exception)
                     {
-                        strResult = streamReader.ReadToEnd();
+                        // Offline, a timeout, an error status or an answer that is not a list of
+                        // versions: the loading state is cleared as for a status that is not OK.
+                        setRemoteSettingsLoadingState(false);
+                        Invoke(afterRemoteSettingsLoaded);
                     }
-
-                    JsonObject jsonResult = (JsonObject)JSON.Parse(strResult);
-                    List<PHPVersionComboBoxSelectItem> result = new List<PHPVersionComboBoxSelectItem>();
-                    // Each key of the JSON object becomes one PHP version entry, with the key's
-                    // string value passed in alongside it. A value that is not a string makes the
-                    // cast throw.
-                    foreach (string key in jsonResult.Keys) {
-                        result.Add(new PHPVersionComboBoxSelectItem(key, (string)jsonResult[key]));
-                    }
-                    setRemoteSettingsOptions(result);
-                    setRemoteSettingsLoadingState(false);
-                    Invoke(afterRemoteSettingsLoaded);
                 }));
                 thrLoadSettings.Start();
             }

@@ -619,6 +619,7 @@ namespace PelraNix
             };
 
             dlg.ShowDialog(this);
+            dlg.Dispose();
         }
 
         private void btnSaveSettings_Click(object sender, EventArgs e)
@@ -818,10 +819,9 @@ namespace PelraNix
 
             if (this.enableInstallerProgress)
             {
-                // Messages are appended to installerProgressMessageQueue under a lock. Because
-                // strings are immutable, each += replaces the object that is being locked, so the
-                // lock target changes with every append.
-                lock (installerProgressMessageQueue)
+                // Messages are appended to installerProgressMessageQueue under its lock, which the
+                // progress server also takes when it reads and empties the queue.
+                lock (installerProgressMessageQueueLock)
                 {
                     installerProgressMessageQueue += message;
                 }
@@ -843,7 +843,7 @@ namespace PelraNix
 
             if (this.enableInstallerProgress)
             {
-                lock (installerProgressMessageQueue)
+                lock (installerProgressMessageQueueLock)
                 {
                     installerProgressMessageQueue += message + "\n";
                 }

@@ -580,14 +580,14 @@ namespace PelraNix
 
 			try {
 				if(this.subinstaller==SubInstallerMode.Client) {
-					installerVersionPath = wc.DownloadString(LansaTia.Core.CLIENT_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.UnescapeDataString(Environment.OSVersion.ToString()));
+					installerVersionPath = wc.DownloadString(LansaTia.Core.CLIENT_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
 				} else if(this.subinstaller==SubInstallerMode.ClientService) {
-					installerVersionPath = wc.DownloadString(LansaTia.Core.CLIENT_SERVICE_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.UnescapeDataString(Environment.OSVersion.ToString()));
+					installerVersionPath = wc.DownloadString(LansaTia.Core.CLIENT_SERVICE_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
 				} else {
 					if(this.requireLicenseForInstall) {
-						installerVersionPath = wc.DownloadString(LansaTia.Core.SERVER_LICENSED_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.UnescapeDataString(Environment.OSVersion.ToString()));
+						installerVersionPath = wc.DownloadString(LansaTia.Core.SERVER_LICENSED_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
 					} else {
-						installerVersionPath = wc.DownloadString(LansaTia.Core.SERVER_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.UnescapeDataString(Environment.OSVersion.ToString()));
+						installerVersionPath = wc.DownloadString(LansaTia.Core.SERVER_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
 					}
 				}
 
@@ -619,14 +619,14 @@ namespace PelraNix
 				this.setUpdateInstallerStatus("Installation Manager v"+VersionNumber);
 			} else {
 				if(this.subinstaller==SubInstallerMode.Client) {
-					this.setUpdateInstallerStatus(LansaTia.Core.CLIENT_INSTALLER_URL+"?v="+VersionNumber+"&os="+Uri.UnescapeDataString(Environment.OSVersion.ToString()));
+					this.setUpdateInstallerStatus(LansaTia.Core.CLIENT_INSTALLER_URL+"?v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
 				} else if(this.subinstaller==SubInstallerMode.ClientService) {
-					this.setUpdateInstallerStatus(LansaTia.Core.CLIENT_SERVICE_INSTALLER_URL+"?v="+VersionNumber+"&os="+Uri.UnescapeDataString(Environment.OSVersion.ToString()));
+					this.setUpdateInstallerStatus(LansaTia.Core.CLIENT_SERVICE_INSTALLER_URL+"?v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
 				} else {
 					if(this.requireLicenseForInstall) {
-						this.setUpdateInstallerStatus(LansaTia.Core.SERVER_LICENSED_INSTALLER_URL+"?v="+VersionNumber+"&os="+Uri.UnescapeDataString(Environment.OSVersion.ToString()));
+						this.setUpdateInstallerStatus(LansaTia.Core.SERVER_LICENSED_INSTALLER_URL+"?v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
 					} else {
-						this.setUpdateInstallerStatus(LansaTia.Core.SERVER_INSTALLER_URL+"?v="+VersionNumber+"&os="+Uri.UnescapeDataString(Environment.OSVersion.ToString()));
+						this.setUpdateInstallerStatus(LansaTia.Core.SERVER_INSTALLER_URL+"?v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
 					}
 				}
 			}
