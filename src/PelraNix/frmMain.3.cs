@@ -395,23 +395,23 @@ namespace PelraNix
                         while (true)
                         {
                             if (killUpdateThread) { installProgressStep_DownloadUpdateRequestResponse = 4; setUpdateViewAsDone(); if (enableInstallerProgress) { StopInstallerProgressListener(); } isInstallUpdateMethodActive = false; return; }
-                            byte[] buf = new byte[1];
-                            if ((buf = frameReader.ReadBytes(1)).Length != 1) { throw new Exception("Unexpected End Of Download! [E26344062754]"); }
+                            byte[] buf = frameReader.ReadBytes(1);
+                            if (buf.Length != 1) { throw new Exception("Unexpected End Of Download! [E26344062754]"); }
                             int streamByte = buf[0];
                             if (streamByte == 0)
                             {
-                                buf = new byte[8];
-                                if ((buf = frameReader.ReadBytes(8)).Length != 8) { throw new Exception("Unexpected End Of Download! [E43604824549]"); }
+                                buf = frameReader.ReadBytes(8);
+                                if (buf.Length != 8) { throw new Exception("Unexpected End Of Download! [E43604824549]"); }
                                 responseSize = BitConverter.ToInt64(buf, 0);
                                 if (responseSize > 0)
                                 {
                                     setPBUpdateTopMax((int)responseSize);
                                 }
-                                buf = new byte[4];
-                                if ((buf = frameReader.ReadBytes(4)).Length != 4) { throw new Exception("Unexpected End Of Download! [E23462180573]"); }
+                                buf = frameReader.ReadBytes(4);
+                                if (buf.Length != 4) { throw new Exception("Unexpected End Of Download! [E23462180573]"); }
                                 respCode = BitConverter.ToInt32(buf, 0);
-                                buf = new byte[4];
-                                if ((buf = frameReader.ReadBytes(4)).Length != 4) { throw new Exception("Unexpected End Of Download! [E34760843566]"); }
+                                buf = frameReader.ReadBytes(4);
+                                if (buf.Length != 4) { throw new Exception("Unexpected End Of Download! [E34760843566]"); }
                                 respMasterID = BitConverter.ToInt32(buf, 0);
                                 if (respCode == 304 && respMasterID == 2) // Use cached file! :)
                                 {
@@ -435,8 +435,8 @@ namespace PelraNix
                             }
                             else
                             {
-                                buf = new byte[streamByte];
-                                int numBytesRead = (buf = frameReader.ReadBytes(streamByte)).Length;
+                                buf = frameReader.ReadBytes(streamByte);
+                                int numBytesRead = buf.Length;
                                 string status_str = Encoding.ASCII.GetString(buf);
                                 if (numBytesRead != streamByte) { throw new Exception("Unexpected End Of Download! [E4632063586]"); }
                                 status_str = status_str.Trim();

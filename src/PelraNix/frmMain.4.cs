@@ -812,13 +812,9 @@ namespace PelraNix
                 context.Response.Close();
                 return;
             }
-            catch (HttpListenerException)
+            catch (Exception e) when (e is HttpListenerException || e is IOException)
             {
                 // The client went away while the answer was written: there is no one to answer.
-                context.Response.Abort();
-            }
-            catch (IOException)
-            {
                 context.Response.Abort();
             }
         }
