@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -185,13 +186,15 @@ namespace LansaTia.Tests
             StringBuilder output = new StringBuilder();
             using (System.Diagnostics.Process install = home.Start(arguments + " --enable-installer-progress", new Dictionary<string, string> { { "PHP_INI_SCAN_DIR", "" } }))
             {
+                // Read under the lock: the output handler appends while the run goes on.
+                Func<string> text = () => { lock (output) return output.ToString(); };
                 install.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
                 install.BeginOutputReadLine();
-                Assert.True(Wait.Until(() => { lock (output) return output.ToString().Contains("Waiting for PHP components to load (mysqli)..."); }, 60000), output.ToString());
+                Assert.True(Wait.Until(() => text().Contains("Waiting for PHP components to load (mysqli)..."), 60000), text());
                 new WebClient().DownloadString("http://127.0.0.1:" + Ports.InstallerProgress + "/stop");
-                Assert.True(install.WaitForExit(60000), output.ToString());
+                Assert.True(install.WaitForExit(60000), text());
                 install.WaitForExit();
-                lock (output) return output + "Exit code " + install.ExitCode;
+                return text() + "Exit code " + install.ExitCode;
             }
         }
 

@@ -147,7 +147,7 @@ namespace LansaTia.Tests
                 if (!process.WaitForExit(timeoutMs))
                 {
                     try { process.Kill(); } catch (Exception) { }
-                    Assert.Fail("'" + arguments + "' did not end within " + timeoutMs + " ms:\n" + output);
+                    lock (output) Assert.Fail("'" + arguments + "' did not end within " + timeoutMs + " ms:\n" + output);
                 }
                 process.WaitForExit();
                 lock (output) return new RunResult { ExitCode = process.ExitCode, Output = output.ToString() };
