@@ -176,8 +176,8 @@ namespace LansaTia
             {
                 // Uses the per-user Startup folder, so the shortcut starts the service at this
                 // user's logon without needing elevation.
-                string appData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Startup);
-                Windows.createShortcut(filename, appData + @"\LansaTia Client Service.lnk", "LansaTia Client Service");
+                string startupFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Startup);
+                Windows.createShortcut(filename, startupFolder + @"\LansaTia Client Service.lnk", "LansaTia Client Service");
             }
             catch (Exception) { } //ignore
         }
@@ -266,9 +266,9 @@ namespace LansaTia
             stopNPClientService();
 
             //delete autostart menu item for current user
-            string appData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Startup) + @"\LansaTia Client Service.lnk";
-            if (File.Exists(appData))
-                File.Delete(appData);
+            string shortcutPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Startup) + @"\LansaTia Client Service.lnk";
+            if (File.Exists(shortcutPath))
+                File.Delete(shortcutPath);
 
             uninstallNPClientServiceTaskscheduled();
         }
@@ -576,13 +576,13 @@ namespace LansaTia.JSON
             return Parse_Const(ref s, ref position);
         }
 
-        private static void Parse_MovePastWhiteSpace(ref string s, ref int position, bool skipCommas, bool skipCollens)
+        private static void Parse_MovePastWhiteSpace(ref string s, ref int position, bool skipCommas, bool skipColons)
         {
             while (s.Length > position)
             {
                 char c = s[position];
                 if (c == ' ' || c == '\r' || c == '\n' || c == '\v' || c == '\t') position++;
-                else if (skipCollens && c == ':') position++;
+                else if (skipColons && c == ':') position++;
                 else if (skipCommas && c == ',') position++;
                 else break;
             }

@@ -419,8 +419,8 @@ namespace LansaTia
         /// </summary>
         public static bool isNPDataBaseInstalled(bool autoStartMysql)
         {
-            string mysqlParams = "USE LANSATIA; SHOW TABLES;";
-            string mysqlResult = mysqlExecSQL(mysqlParams, autoStartMysql);
+            string sql = "USE LANSATIA; SHOW TABLES;";
+            string mysqlResult = mysqlExecSQL(sql, autoStartMysql);
             // Removes only a CRLF-terminated header; a header ending in a bare LF would stay and
             // count as a table.
             mysqlResult = mysqlResult.Replace("Tables_in_lansatia\r\n", "");

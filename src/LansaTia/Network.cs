@@ -125,20 +125,20 @@ namespace LansaTia
                     }
                 }
                 WebResponse response = request.GetResponse();
-                string empty = "";
+                string responseString = "";
 
                 using (Stream s = response.GetResponseStream())
                 {
 
-                    empty = (new StreamReader(s)).ReadToEnd();
-                    Console.WriteLine(empty);
+                    responseString = (new StreamReader(s)).ReadToEnd();
+                    Console.WriteLine(responseString);
                 }
 
                 if (ignoreSSLErrors)
                 {
                     ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Remove(ServicePointManager.ServerCertificateValidationCallback, sslcallback);
                 }
-                return empty;
+                return responseString;
             }
             catch (Exception e)
             {

@@ -30,7 +30,7 @@ namespace PelraNix
             // Each int option uses -1 to mean "not given on the command line". Only values of 0 or
             // above are copied onto the form later, so the form's own defaults stay in force for
             // options that were left out.
-            string cli_request_licence = null;
+            string cli_clientStartArguments = null;
             string cli_action = "";
             string cli_file = null;
             int isSilent = -1;
@@ -170,7 +170,7 @@ namespace PelraNix
                     }
                     else
                     {
-                        cli_request_licence = nextArg;
+                        cli_clientStartArguments = nextArg;
                         cli_startClientAfterInstall = 1;
                     }
                 }
@@ -435,9 +435,9 @@ namespace PelraNix
             {
                 mainWindow.startClientAfterInstall = cli_startClientAfterInstall >= 1 ? true : false;
             }
-            if (cli_request_licence != null)
+            if (cli_clientStartArguments != null)
             {
-                mainWindow.clientStartArguments = cli_request_licence;
+                mainWindow.clientStartArguments = cli_clientStartArguments;
             }
             if (cli_updateChecksNoDependCheck >= 0)
             {
@@ -556,18 +556,18 @@ namespace PelraNix
             switch (route_action)
             {
                 case "export":
-                    bool isSilent = silent;
+                    bool silentBeforeExport = silent;
                     silent = true;
                     Thread thrSaveExport = new Thread(new ParameterizedThreadStart(SaveExport));
                     thrSaveExport.Start(route_setInstallMode);
-                    silent = isSilent;
+                    silent = silentBeforeExport;
                     break;
                 case "import":
-                    bool isSilentI = silent;
+                    bool silentBeforeImport = silent;
                     silent = true;
                     Thread thrImport = new Thread(new ParameterizedThreadStart(ImportFromSQL));
                     thrImport.Start(route_setInstallMode);
-                    silent = isSilentI;
+                    silent = silentBeforeImport;
                     break;
                 case "update":
                     ShowUpdateFileSystemView(false);

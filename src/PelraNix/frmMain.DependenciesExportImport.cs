@@ -286,23 +286,23 @@ namespace PelraNix
                 resStream.Close();
                 if (responseString.Length < 4) return result;
 
-                string split = "VC";
+                string section = "VC";
                 foreach (string lineRaw in responseString.Replace("\r\n", "\n").Replace("\r", "\n").Split(new char[] { '\n' }))
                 {
                     string line = lineRaw.Trim();
                     if (line.Length == 0 || line.StartsWith("#") || line.StartsWith("//")) continue;
                     if (line.StartsWith("["))
                     {
-                        split = line.Trim(new char[] { '[', ']' });
+                        section = line.Trim(new char[] { '[', ']' });
                     }
                     else if (line.Contains("="))
                     {
                         string[] keyval = line.Split(new char[] { '=' }, 2);
-                        result[(split + "." + keyval[0]).ToUpper().Trim()] = keyval[1].Trim();
+                        result[(section + "." + keyval[0]).ToUpper().Trim()] = keyval[1].Trim();
                     }
                     else
                     {
-                        result[(split + "." + line).ToUpper().Trim()] = "";
+                        result[(section + "." + line).ToUpper().Trim()] = "";
                     }
                 }
             }
@@ -463,9 +463,9 @@ namespace PelraNix
             this.setExportViewAsDone();
         }
 
-        private void ImportFromSQL(object _saveas)
+        private void ImportFromSQL(object _importPath)
         {
-            string backup = (string)_saveas;
+            string backup = (string)_importPath;
             try
             {
                 ImportFromSQL_Main(backup);
@@ -478,27 +478,27 @@ namespace PelraNix
             }
         }
 
-        private void ImportFromSQL_Main(string saveas)
+        private void ImportFromSQL_Main(string importPath)
         {
             // If importing a .zip or .npb backup archive, extract it to a temp .sql first.
-            string backup = saveas;
+            string backup = importPath;
             bool backupFromArchive = false;
             try
             {
-                if (!File.Exists(saveas))
+                if (!File.Exists(importPath))
                 {
-                    this.ConsoleWriteLine("ERROR: File '" + saveas + "' does not exist, or cannot be read!");
+                    this.ConsoleWriteLine("ERROR: File '" + importPath + "' does not exist, or cannot be read!");
                     this.setLblImport("FILE READ ERROR");
                     this.setImportViewAsDone();
                     return;
                 }
 
-                string ext = Path.GetExtension(saveas).ToLower();
+                string ext = Path.GetExtension(importPath).ToLower();
                 if (ext == ".zip" || ext == ".npb")
                 {
-                    this.ConsoleWriteLine("Reading backup archive: " + saveas);
+                    this.ConsoleWriteLine("Reading backup archive: " + importPath);
                     this.setLblImport("Reading Backup Archive...");
-                    backup = PrepareImportArchive(saveas);
+                    backup = PrepareImportArchive(importPath);
                     backupFromArchive = true;
                 }
 

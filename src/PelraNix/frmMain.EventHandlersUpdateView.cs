@@ -475,19 +475,19 @@ namespace PelraNix
             // The install flow shows only the simple default message and the EULA agreement. The
             // advanced controls appear in the settings flow, or after the Advanced Options link is
             // clicked.
-            bool flag1 = !isInstallFlow;
-            this.label10.Visible = flag1;
-            this.cbReleaseChannel.Visible = flag1;
-            this.label20.Visible = flag1;
-            this.cbPHPVersion.Visible = flag1;
+            bool showAdvancedOptions = !isInstallFlow;
+            this.label10.Visible = showAdvancedOptions;
+            this.cbReleaseChannel.Visible = showAdvancedOptions;
+            this.label20.Visible = showAdvancedOptions;
+            this.cbPHPVersion.Visible = showAdvancedOptions;
             // The spinner is shown only while the PHP combo is disabled, meaning the options are
             // still loading.
-            this.imgLoadingBackendSoftwareOptions.Visible = flag1 && !this.cbPHPVersion.Enabled;
-            this.label13.Visible = flag1;
-            this.rbInstallModeSingle.Visible = flag1;
-            this.label15.Visible = flag1;
-            this.rbInstallModeServer.Visible = flag1;
-            this.label16.Visible = flag1;
+            this.imgLoadingBackendSoftwareOptions.Visible = showAdvancedOptions && !this.cbPHPVersion.Enabled;
+            this.label13.Visible = showAdvancedOptions;
+            this.rbInstallModeSingle.Visible = showAdvancedOptions;
+            this.label15.Visible = showAdvancedOptions;
+            this.rbInstallModeServer.Visible = showAdvancedOptions;
+            this.label16.Visible = showAdvancedOptions;
 
             this.lblInstallDefaultMsg.Visible = isInstallFlow;
             this.lnkAdvancedOptions.Visible = isInstallFlow;

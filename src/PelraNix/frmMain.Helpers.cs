@@ -234,8 +234,8 @@ namespace PelraNix
             else
             {
                 // Installs under current user profile.
-                string LocalAppData = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-                installPath = LocalAppData + "\\Norvofen\\LansaTia\\";
+                string appData = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+                installPath = appData + "\\Norvofen\\LansaTia\\";
             }
             return installPath;
         }

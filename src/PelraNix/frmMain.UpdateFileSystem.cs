@@ -230,7 +230,7 @@ namespace PelraNix
             bool isCachedMD5Present = false;
             string tmpCacheDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Norvofen\\LansaTia\\cache";
             string licCacheDesignator = "";
-            string isCachedMD5PresentMD5 = null;
+            string cachedMD5 = null;
             if (!Directory.Exists(tmpCacheDir))
             {
                 LansaTia.Windows.CreateDirectory(tmpCacheDir);
@@ -238,7 +238,7 @@ namespace PelraNix
             string tmpCacheFile = tmpCacheDir + "\\install."+subinstaller.ToString().ToLower()+licCacheDesignator+".cache.zip";
             if (File.Exists(tmpCacheFile))
             {
-                isCachedMD5PresentMD5 = LansaTia.Windows.GetFileMD5(tmpCacheFile);
+                cachedMD5 = LansaTia.Windows.GetFileMD5(tmpCacheFile);
             }
             installProgressStep_BuildTempFileForUpdateRequest = 2;
             //#endregion
@@ -278,9 +278,9 @@ namespace PelraNix
             webRequest.ContentType = "application/x-www-form-urlencoded";
             webRequest.ContentLength = request_bytes.Length;
             webRequest.Timeout = 480 * 1000; // 8 minutes
-            if (isCachedMD5PresentMD5 != null)
+            if (cachedMD5 != null)
             {
-                webRequest.Headers.Add("CACHEDMD5: "+isCachedMD5PresentMD5);
+                webRequest.Headers.Add("CACHEDMD5: "+cachedMD5);
 
             }
             webRequest.Headers.Add("STREAMSTATUS: 1");// Causes all the responses to stream byte[]={0/1}
@@ -952,7 +952,7 @@ namespace PelraNix
                                 LansaTia.Apache.startApache();
                                 ConsoleWriteLine("Waiting for Apache to start...");
                                 setLblUpdateTop("Waiting for Apache to start...");
-                                for (int kcv = 0; kcv < 30 && !LansaTia.Apache.isApacheRunning(); kcv++)
+                                for (int attempt = 0; attempt < 30 && !LansaTia.Apache.isApacheRunning(); attempt++)
                                 {
                                     System.Threading.Thread.Sleep(100);
                                 }
@@ -968,7 +968,7 @@ namespace PelraNix
                                 LansaTia.MariaDB.startMySQL();
                                 ConsoleWriteLine("Waiting for MariaDB to start...");
                                 setLblUpdateTop("Waiting for MariaDB to start...");
-                                for (int kcv = 0; kcv < 30 && !LansaTia.MariaDB.isMySQLRunning(); kcv++)
+                                for (int attempt = 0; attempt < 30 && !LansaTia.MariaDB.isMySQLRunning(); attempt++)
                                 {
                                     System.Threading.Thread.Sleep(100);
                                 }
@@ -1027,7 +1027,7 @@ namespace PelraNix
                                             LansaTia.Apache.startApache();
                                             ConsoleWriteLine("Waiting for Apache to start...");
                                             setLblUpdateTop("Waiting for Apache to start...");
-                                            for (int kcv = 0; kcv < 30 && !LansaTia.Apache.isApacheRunning(); kcv++)
+                                            for (int attempt = 0; attempt < 30 && !LansaTia.Apache.isApacheRunning(); attempt++)
                                             {
                                                 System.Threading.Thread.Sleep(100);
                                             }

@@ -584,13 +584,13 @@ namespace PelraNix
 
         private void StartInstallerProgressListener()
         {
-            if (installerProgressListenener != null)
+            if (installerProgressListener != null)
             {
                 return;
             }
-            installerProgressListenener = new HttpListener();
-            installerProgressListenener.Prefixes.Add("http://127.0.0.1:" + frmMain.installerProgressServerPort.ToString() + "/");
-            installerProgressListenener.Start();
+            installerProgressListener = new HttpListener();
+            installerProgressListener.Prefixes.Add("http://127.0.0.1:" + frmMain.installerProgressServerPort.ToString() + "/");
+            installerProgressListener.Start();
             thrProgListen = new Thread(ListenForProgressUpdateRequest);
             thrProgListen.Name = "InstallerProgressListenerThread";
             thrProgListen.Start();
@@ -598,7 +598,7 @@ namespace PelraNix
 
         private void ListenForProgressUpdateRequest()
         {
-            if (installerProgressListenener == null)
+            if (installerProgressListener == null)
             {
                 return;
             }
@@ -606,7 +606,7 @@ namespace PelraNix
             // new request is awaited only once the previous one has come in.
             IAsyncResult pending = null;
             HttpListener listener;
-            while (!isClosed && (listener = installerProgressListenener) != null && listener.IsListening)
+            while (!isClosed && (listener = installerProgressListener) != null && listener.IsListening)
             {
                 try
                 {
@@ -642,9 +642,9 @@ namespace PelraNix
                 context.Response.AddHeader("Access-Control-Allow-Origin", "*");
                 try
                 {
-                    using (StreamReader oRead = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding))
+                    using (StreamReader reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding))
                     {
-                        string text = oRead.ReadToEnd();
+                        string text = reader.ReadToEnd();
                     }
                 }
                 catch (Exception ee2)
@@ -821,13 +821,13 @@ namespace PelraNix
 
         private void StopInstallerProgressListener()
         {
-            if (installerProgressListenener == null)
+            if (installerProgressListener == null)
             {
                 return;
             }
-            installerProgressListenener.Prefixes.Clear();
-            installerProgressListenener.Close();
-            installerProgressListenener = null;
+            installerProgressListener.Prefixes.Clear();
+            installerProgressListener.Close();
+            installerProgressListener = null;
         }
 
         #region "PHP Installer"

@@ -290,7 +290,7 @@ namespace PelraNix
             catch(Exception ex)
             {
                 showErrorDialog(ex);
-                setMigrageViewAsDone();            
+                setMigrateViewAsDone();            
             }
         }
 
@@ -326,7 +326,7 @@ namespace PelraNix
                     File.Delete(saveas);
                     setLblMigrateExport("Canceled");
                     setLblMigrateImport("Canceled");
-                    setMigrageViewAsDone();
+                    setMigrateViewAsDone();
                     return;
                 }
                 byte[] b = new byte[1024];
@@ -508,7 +508,7 @@ namespace PelraNix
             proc.WaitForExit();
 
 
-            setMigrageViewAsDone();
+            setMigrateViewAsDone();
 
         }
 

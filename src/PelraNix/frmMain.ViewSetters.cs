@@ -413,10 +413,10 @@ namespace PelraNix
             lblMigrateImport.Text = _value;
         }
 
-        public void setMigrageViewAsDone()
+        public void setMigrateViewAsDone()
         {
             if (this.InvokeRequired) {
-                this.Invoke(new Action(setMigrageViewAsDone));
+                this.Invoke(new Action(setMigrateViewAsDone));
                 return;
             }
             

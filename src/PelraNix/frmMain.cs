@@ -23,7 +23,7 @@ namespace PelraNix
     	public bool isInstallLicenseCheckKilled = false;
     	public bool isRunningAsClientAppSubProcess = false;
 
-		private System.Net.HttpListener installerProgressListenener = null;
+		private System.Net.HttpListener installerProgressListener = null;
 		private Thread thrProgListen;
 		private bool killUpdateThreadRequested = false;
 
@@ -401,8 +401,8 @@ namespace PelraNix
 			// old path before the copy and delete below change it.
 			bool isFreshNPInstall = !File.Exists(oldPath+"www\\install.php");
 
-			bool xnewPathExists = Directory.Exists(newPath);
-			if(!xnewPathExists) {
+			bool newPathExists = Directory.Exists(newPath);
+			if(!newPathExists) {
 				LansaTia.Windows.CreateDirectory(newPath);
 			}
 			// All three services are stopped before copying so the database and web files are not
@@ -423,7 +423,7 @@ namespace PelraNix
 				setLblChangingInstallationModeText("Cleaning Up... (aborted)");
 				File.Delete(oldPath+".npinstallmoving");
 				File.Delete(newPath+".npinstallmoving");
-				if(!xnewPathExists) {
+				if(!newPathExists) {
 					DirectoryDeleteRetry(newPath, true);
 				}
 				this.ShowSystemCheckView();
@@ -454,18 +454,18 @@ namespace PelraNix
 			// Only the top-level folders of the new tree are scanned, and web content folders are
 			// skipped so site files are not rewritten; files directly in the root are never
 			// touched.
-			foreach(var filepath2 in Directory.GetDirectories(newPath)) {
-				string filepath = filepath2.ToLower();
-				if(!filepath.EndsWith("\\cache")
-					&& !filepath.EndsWith("\\www")
-					&& !filepath.EndsWith("\\htdocs")
-					&& !filepath.EndsWith("\\html")
-					&& !filepath.EndsWith("\\root")
-					&& !filepath.EndsWith("\\docs")
-					&& !filepath.EndsWith("\\document_root")
+			foreach(var folderPath in Directory.GetDirectories(newPath)) {
+				string lowerFolderPath = folderPath.ToLower();
+				if(!lowerFolderPath.EndsWith("\\cache")
+					&& !lowerFolderPath.EndsWith("\\www")
+					&& !lowerFolderPath.EndsWith("\\htdocs")
+					&& !lowerFolderPath.EndsWith("\\html")
+					&& !lowerFolderPath.EndsWith("\\root")
+					&& !lowerFolderPath.EndsWith("\\docs")
+					&& !lowerFolderPath.EndsWith("\\document_root")
 				) {
 					foreach(string ext in fileExt) {
-						foreach(string filename in Directory.GetFiles(filepath2, ext, SearchOption.AllDirectories)) {
+						foreach(string filename in Directory.GetFiles(folderPath, ext, SearchOption.AllDirectories)) {
 							string txt = File.ReadAllText(filename);
 							// Trailing backslashes are trimmed so paths written with or without
 							// one are both replaced; for example C:\A\LansaTia\ becomes
@@ -575,29 +575,29 @@ namespace PelraNix
 		private void CheckForInstallerUpdate_Main() {
 			this.setUpdateInstallerStatus("");
 
-			string installerVersionPath;
+			string installerVersion;
 			var wc = new WebClient();
 
 			try {
 				if(this.subinstaller==SubInstallerMode.Client) {
-					installerVersionPath = wc.DownloadString(LansaTia.Core.CLIENT_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
+					installerVersion = wc.DownloadString(LansaTia.Core.CLIENT_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
 				} else if(this.subinstaller==SubInstallerMode.ClientService) {
-					installerVersionPath = wc.DownloadString(LansaTia.Core.CLIENT_SERVICE_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
+					installerVersion = wc.DownloadString(LansaTia.Core.CLIENT_SERVICE_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
 				} else {
 					if(this.requireLicenseForInstall) {
-						installerVersionPath = wc.DownloadString(LansaTia.Core.SERVER_LICENSED_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
+						installerVersion = wc.DownloadString(LansaTia.Core.SERVER_LICENSED_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
 					} else {
-						installerVersionPath = wc.DownloadString(LansaTia.Core.SERVER_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
+						installerVersion = wc.DownloadString(LansaTia.Core.SERVER_INSTALLER_VERSION_URL+"&v="+VersionNumber+"&os="+Uri.EscapeDataString(Environment.OSVersion.ToString()));
 					}
 				}
 
 				// An empty reply or one longer than 24 characters is treated as a bad connection,
 				// since a version string is short; for example a captive portal page would be
 				// rejected here.
-				if(installerVersionPath=="") {
+				if(installerVersion=="") {
 					throw new Exception("Check Internet [E1]");
 				}
-				if(installerVersionPath.Length>24) {
+				if(installerVersion.Length>24) {
 					throw new Exception("Check Internet [E2]");
 				}
 			} catch (Exception) {
@@ -608,14 +608,14 @@ namespace PelraNix
 			System.Version newVersion;
 			// A reply that does not parse as a version is also reported as a connection problem.
 			try {
-				newVersion = new System.Version(installerVersionPath);
+				newVersion = new System.Version(installerVersion);
 			} catch (Exception) {
 				this.setUpdateInstallerStatus("Error:Check Internet Connection!");
 				return;
 			}
 			// A newer link is shown only when the server version is greater; equal or older
 			// versions show the running version instead.
-			if((installerVersionPath==VersionNumber) || (new System.Version(VersionNumber)>newVersion)) {
+			if((installerVersion==VersionNumber) || (new System.Version(VersionNumber)>newVersion)) {
 				this.setUpdateInstallerStatus("Installation Manager v"+VersionNumber);
 			} else {
 				if(this.subinstaller==SubInstallerMode.Client) {
