@@ -664,7 +664,6 @@ namespace LansaTia.JSON
             if (c != '[') throw new Exception("Was expecting a '[' but got '" + c + "' instead at position " + position);
 
             JsonArray list = new JsonArray();
-            int list_length = 0;
             while (s.Length > position)
             {
                 Parse_MovePastWhiteSpace(ref s, ref position, true, false);
@@ -675,7 +674,6 @@ namespace LansaTia.JSON
                     break;
                 }
                 list.Add(Parse(ref s, ref position));
-                list_length++;
             }
 
             return list;

@@ -301,7 +301,7 @@ namespace LansaTia
             {
                 return "Stable";
             }
-            return (string)(m.Groups[1].Value);
+            return m.Groups[1].Value;
         }
         public static string getUserSelectedPHPVersion()
         {
@@ -325,7 +325,7 @@ namespace LansaTia
             {
                 return "";
             }
-            return (string)(m.Groups[1].Value);
+            return m.Groups[1].Value;
         }
         public static string getInstallationMode()
         {

@@ -16,12 +16,12 @@ namespace LansaTia
     {
         public static void EnableModernTls()
         {
-            Int32[] fm = new Int32[] { 192, 768, 3072, 12288 };
-            foreach (Int32 fx in fm)
+            SecurityProtocolType[] protocols = new SecurityProtocolType[] { SecurityProtocolType.Tls, SecurityProtocolType.Tls11, SecurityProtocolType.Tls12, SecurityProtocolType.Tls13 };
+            foreach (SecurityProtocolType protocol in protocols)
             {
                 try
                 {
-                    ServicePointManager.SecurityProtocol = ServicePointManager.SecurityProtocol | (SecurityProtocolType)fx;
+                    ServicePointManager.SecurityProtocol = ServicePointManager.SecurityProtocol | protocol;
                 }
                 catch (Exception) { }
             }

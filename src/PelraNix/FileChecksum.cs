@@ -102,7 +102,7 @@ namespace PelraNix
                     {
                         asciiBytes = System.Text.Encoding.ASCII.GetBytes(fileContents);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         asciiBytes = new byte[]{};
                     }
@@ -118,7 +118,7 @@ namespace PelraNix
                         // cached.
                         bytes = File.ReadAllBytes(filename);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         bytes = new byte[] { };
                         unreadable = true;
@@ -202,7 +202,7 @@ namespace PelraNix
                 // If the cache can't be opened for writing, it silently stays unsaved.
                 fileStream = File.Open(path, FileMode.Create, FileAccess.Write);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return;
             }
@@ -231,7 +231,7 @@ namespace PelraNix
                 fileSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().User, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
                 File.SetAccessControl(path, fileSecurity);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Ignore
             }
@@ -249,7 +249,7 @@ namespace PelraNix
             {
                 fileStream = File.Open(path, FileMode.Open, FileAccess.Read);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return;
             }

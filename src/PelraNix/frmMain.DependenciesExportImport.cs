@@ -410,7 +410,7 @@ namespace PelraNix
                     if (combined.Length > pos)
                     {
                         int lowerchar = (((int)combined[pos].ToString().ToLower()[0]) - 97);
-                        double passthru_pos = (Double)lowerchar / 24D * 1000D;
+                        double passthru_pos = lowerchar / 24D * 1000D;
                         if (passthru_pos > 1000)
                             passthru_pos = 1000;
                         else if (passthru_pos < 0)

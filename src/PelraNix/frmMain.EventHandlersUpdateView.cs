@@ -633,7 +633,7 @@ namespace PelraNix
 
             // The "beta" label is stored as the "nightly" release channel. Other labels are stored
             // lowercased. A null selection would throw here.
-            string selreleasechannel = ((string)cbReleaseChannel.SelectedItem).ToString().ToLower();
+            string selreleasechannel = ((string)cbReleaseChannel.SelectedItem).ToLower();
             if (selreleasechannel == "beta")
                 selreleasechannel = "nightly";
             Installation.setReleasechannel(selreleasechannel);

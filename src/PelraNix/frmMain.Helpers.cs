@@ -286,7 +286,7 @@ namespace PelraNix
                 {
                     file.CopyTo(temppath, overwrite);
                 }
-                catch (IOException ex)
+                catch (IOException)
                 {
                     // The checksum cache, launcher and installer exe may be in use by this process
                     // or the launcher, so a failed copy of them is skipped.

@@ -85,7 +85,6 @@ namespace PelraNix
                 LansaTia.Installation.ResetInstallationPath();
                 bool ServerMode = LansaTia.Installation.getInstallationMode() == "server";
                 bool SystemCheckFailed = false;
-                string installfolder = LansaTia.Installation.InstallationPath;
                 ConsoleWriteLine("Running System Checks...");
                 setPicFileSystemAccess(1);
                 string InstallationPath = LansaTia.Installation.InstallationPath;

@@ -171,7 +171,7 @@ namespace PelraNix
             ConsoleWriteLine("Reading Filesystem Checksums...");
             List<FileChecksum> fileChecksums = new List<FileChecksum>();
             setPBUpdateTopValue(0);
-            setPBUpdateTopMax((int)UpdateFileSystem_EstNumberOfFiles);
+            setPBUpdateTopMax(UpdateFileSystem_EstNumberOfFiles);
             int currentFileNumber = 0;
             FileChecksum.ReadCacheFile();
             UpdateFileSystem_BuildFileCheckSums(ref fileChecksums, selectedInstallationPath, selectedInstallationPath, ref currentFileNumber);

@@ -233,7 +233,6 @@ namespace PelraNix
 
             // Payload: machine info is sent as the POST body. A failed probe must never
             // make the installer fail.
-            MemoryStream requestStream = new MemoryStream();
             string infoPath = getUserSelectedInstallationPath();
             string machineInfoJson = "";
             try
@@ -242,7 +241,6 @@ namespace PelraNix
             }
             catch (Exception) { /* never block the install flow */ }
             byte[] requestBytes = Encoding.UTF8.GetBytes(machineInfoJson);
-            requestStream.Close();
             LansaTia.Network.EnableModernTls();
             this.setPBUpdateTopValue(0);
             this.setPBUpdateBottomValue(1);
@@ -361,7 +359,7 @@ namespace PelraNix
                 String existing = File.ReadAllText(filename);
                 return existing.Contains("{" + instructionKey + "}");
             }
-            catch (Exception e) { return false; }
+            catch (Exception) { return false; }
         }
 
         private void setConfigInstructionShown(String instructionKey)
@@ -374,7 +372,7 @@ namespace PelraNix
                 if (!Directory.Exists(dirPath)) { LansaTia.Windows.CreateDirectory(dirPath); }
                 File.AppendAllText(filename, "{" + instructionKey + "}");
             }
-            catch (Exception e) { /* non-fatal */ }
+            catch (Exception) { /* non-fatal */ }
         }
 
         /// <summary>
@@ -629,7 +627,7 @@ namespace PelraNix
             {
                 context = httpListener.EndGetContext(ar);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 if (killUpdateThread)
                 {
@@ -644,10 +642,10 @@ namespace PelraNix
                 {
                     using (StreamReader reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding))
                     {
-                        string text = reader.ReadToEnd();
+                        reader.ReadToEnd();
                     }
                 }
-                catch (Exception ee2)
+                catch (Exception)
                 {
                     context.Response.Close();
                     return;
@@ -667,7 +665,7 @@ namespace PelraNix
                         {
                             context.Response.OutputStream.Write(responseBytes, 0, responseBytes.Length);
                         }
-                        catch (ProtocolViolationException exception)
+                        catch (ProtocolViolationException)
                         {
                             context.Response.StatusCode = 500;
                             context.Response.StatusDescription = "Internal Server Error";
@@ -789,7 +787,7 @@ namespace PelraNix
                     {
                         context.Response.OutputStream.Write(responseBuffer, 0, responseBuffer.Length);
                     }
-                    catch (ProtocolViolationException exception)
+                    catch (ProtocolViolationException)
                     {
                         context.Response.StatusCode = 500;
                         context.Response.StatusDescription = "Internal Server Error";

@@ -168,7 +168,7 @@ namespace PelraNix
                 {
                     File.Delete(kvp.Value);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     ConsoleWriteLine("[Warning] Failed to clean up temp file: " + kvp.Value);
                 }
@@ -584,7 +584,7 @@ namespace PelraNix
 
         private void WriteUninstallRegistryEntry(RegistryKey hive, string keyName, string installPath)
         {
-            using (RegistryKey key = hive.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + keyName))
+            using (RegistryKey key = hive.CreateSubKey(UNINSTALL_REGISTRY_BASE_PATH + "\\" + keyName))
             {
                 if (key == null)
                 {
@@ -784,7 +784,7 @@ namespace PelraNix
         private void UnregisterInstallationFromWindows()
         {
             ConsoleWriteLine("Removing Windows installed apps registration...");
-            string keyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + GetUninstallRegistryKeyName();
+            string keyPath = UNINSTALL_REGISTRY_BASE_PATH + "\\" + GetUninstallRegistryKeyName();
             try
             {
                 Registry.CurrentUser.DeleteSubKeyTree(keyPath);
