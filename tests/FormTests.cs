@@ -91,7 +91,7 @@ namespace LansaTia.Tests
                 {
                     form.OnUI(() => Private.Call(form.Form, "ShowEULA"));
 
-                    Assert.True(Wait.Until(() => form.OnUI(() => form.Field<TextBox>("txbxELUA").Text) == "ERROR: Check internet connection!", 30000));
+                    Assert.True(Wait.Until(() => form.OnUI(() => form.Field<TextBox>("txbxEULA").Text) == "ERROR: Check internet connection!", 30000));
                     Assert.False(form.OnUI(() => form.Field<Button>("btnAcceptEULA").Enabled));
                 }
             }

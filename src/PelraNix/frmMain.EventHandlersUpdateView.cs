@@ -744,7 +744,7 @@ namespace PelraNix
                 Invoke(new Action<object, EventArgs>(FrmMain_onLoadEULASucceed), sender, e);
                 return;
             }
-            txbxELUA.Text = EULAContents.Trim();
+            txbxEULA.Text = EULAContents.Trim();
             btnAcceptEULA.Enabled = true;
         }
 
@@ -755,7 +755,7 @@ namespace PelraNix
                 Invoke(new Action<object, EventArgs>(FrmMain_onLoadEULAFailed), sender, e);
                 return;
             }
-            txbxELUA.Text = "ERROR: Check internet connection!";
+            txbxEULA.Text = "ERROR: Check internet connection!";
         }
 
         //
@@ -928,7 +928,7 @@ namespace PelraNix
                 this.Invoke(new Action<string>(this.setLblChangingInstallationModeText), message);
                 return;
             }
-            this.lblChaningInstallationMode.Text = message;
+            this.lblChangingInstallationMode.Text = message;
         }
 
         private void setVCLblUpdateBottom(string _value)
@@ -949,11 +949,11 @@ namespace PelraNix
             }
             this.lblVSDownload.Text = _value;
         }
-        private void setVCDownloadlTitle(string _value)
+        private void setVCDownloadTitle(string _value)
         {
             if (this.InvokeRequired)
             {
-                this.Invoke(new Action<string>(this.setVCDownloadlTitle), _value);
+                this.Invoke(new Action<string>(this.setVCDownloadTitle), _value);
                 return;
             }
             this.lblVCDownloadTitle.Text = _value;

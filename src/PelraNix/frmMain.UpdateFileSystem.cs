@@ -754,7 +754,7 @@ namespace PelraNix
                     //#region Set File Permisions
                     installProgressStep_ResetInstallFilePerms = 1;
                     if (killUpdateThread) { installProgressStep_ResetInstallFilePerms = 4; setUpdateViewAsDone(); if (enableInstallerProgress) { StopInstallerProgressListener(); } isInstallUpdateMethodActive = false; return; }
-                    UpdateFileSystem_ResetFilePermisions();
+                    UpdateFileSystem_ResetFilePermissions();
                     installProgressStep_ResetInstallFilePerms = 2;
                     //#endregion
 

@@ -193,7 +193,7 @@ namespace PelraNix
             return false;
         }
 
-        private void UpdateFileSystem_ResetFilePermisions()
+        private void UpdateFileSystem_ResetFilePermissions()
         {
             if (!LansaTia.Windows.IsAdministrator)
             {

@@ -26,7 +26,7 @@ namespace PelraNix
             setVCPBUpdateBottomMax(1);
 
             ConsoleWriteLine("Installing Visual C++");
-            setVCDownloadlTitle("Downloading Visual C++");
+            setVCDownloadTitle("Downloading Visual C++");
             setVCLblUpdateTop("Connecting...");
             setVCLblUpdateBottom("Waiting for download to finish...");
 
@@ -138,7 +138,7 @@ namespace PelraNix
                     setVCPBUpdateBottomValue(0);
                     setVCLblUpdateTop("Error!");
                     setVCLblUpdateBottom("Error!");
-                    setVCDownloadlTitle("Downloading Visual C++");
+                    setVCDownloadTitle("Downloading Visual C++");
 
 
 
@@ -155,7 +155,7 @@ namespace PelraNix
                 ShowMainView();
                 return;
             }
-            setVCDownloadlTitle("Installing Visual C++");
+            setVCDownloadTitle("Installing Visual C++");
             setVCPBUpdateBottomMax(0);
             foreach(KeyValuePair<string, string> kvp in downloads)
             {

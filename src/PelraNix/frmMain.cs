@@ -167,8 +167,8 @@ namespace PelraNix
 		private Button btnAdminRestartReady;
 		private Label label18;
 		private Panel panelChangingInstallationMode;
-		private Label lblChaningInstallationMode;
-		private ProgressBar pbChaningInstallationMode;
+		private Label lblChangingInstallationMode;
+		private ProgressBar pbChangingInstallationMode;
 		private Panel panelVCInstall;
 		private Button btnVCInstallClose;
 		private Label lblVSInstall;
@@ -211,7 +211,7 @@ namespace PelraNix
 		private SplitContainer splitContainer1;
 		private SplitContainer splitContainer2;
 		private Label label21;
-		private TextBox txbxELUA;
+		private TextBox txbxEULA;
 		private Button btnCancelEULA;
 		private Button btnAcceptEULA;
 
