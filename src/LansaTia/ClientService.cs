@@ -85,7 +85,8 @@ namespace LansaTia
 
                 // exepath must end with a backslash, because isNPClientServiceActive appends
                 // "process.pid" directly to it.
-                if (!isNPClientServiceActive(Path.GetDirectoryName(filename) + @"\")) {
+                string exepath = Path.GetDirectoryName(filename) + @"\";
+                if (!isNPClientServiceActive(exepath)) {
 					var service_process = new Process();
 
 					var service_process_ssi = new ProcessStartInfo(filename);
@@ -104,7 +105,7 @@ namespace LansaTia
 						throw;
 					}
 					Windows.UndoImpersonatePowerUser();
-					for (int i = 0; i < 30 && !isNPClientServiceActive(Path.GetDirectoryName(filename) + @"\"); i++)
+					for (int i = 0; i < 30 && !isNPClientServiceActive(exepath); i++)
 						Thread.Sleep(100);
 				}
             }
